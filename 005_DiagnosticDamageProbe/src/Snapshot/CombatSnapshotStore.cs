@@ -1,0 +1,6 @@
+namespace DiagnosticDamageProbe.Snapshot;
+/// <summary>
+/// The sender must match both the expected host and the snapshot's own host id. Once a snapshot is
+/// held, a new one needs the same epoch and a higher sequence, or the held one stays.
+/// </summary>
+internal sealed class CombatSnapshotStore { private CombatSnapshot? _latest; internal bool TryGetLatest(out CombatSnapshot snapshot) { snapshot = _latest!; return snapshot is not null; } internal SnapshotApplyResult Apply(CombatSnapshot snapshot, long actualSender, long expectedHost) { if (actualSender == 0 || actualSender != expectedHost || snapshot is null || snapshot.HostPeerSessionId != actualSender) return SnapshotApplyResult.UnexpectedSender; try { CombatSnapshotCodec.Validate(snapshot); } catch (System.IO.InvalidDataException) { return SnapshotApplyResult.Invalid; } if (_latest is not null) { if(_latest.SnapshotEpoch!=snapshot.SnapshotEpoch) return SnapshotApplyResult.SessionMismatch; if(snapshot.Sequence==_latest.Sequence) return SnapshotApplyResult.Duplicate; if(snapshot.Sequence<_latest.Sequence) return SnapshotApplyResult.Stale; } _latest=snapshot; return SnapshotApplyResult.Accepted; } internal void Clear() => _latest = null; }

@@ -1,0 +1,13 @@
+namespace DiagnosticDamageProbe.Statistics
+{
+    /// <summary>Pure contextual PvE statistics projection.</summary>
+    internal enum PveStatisticKind
+    {
+        /// <summary>
+        /// Ignored covers commits that are neither player damage done nor taken.
+        /// </summary>
+        Ignored,
+        DamageDone,
+        DamageTaken
+    }
+}
