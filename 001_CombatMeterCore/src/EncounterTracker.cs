@@ -45,10 +45,10 @@ public sealed class EncounterTracker
     }
     public string? Record(CombatEvent hit)
     {
-        // Creature hits are only accepted as boss or dungeon hits with a player victim and no
+        // Creature hits are only accepted as boss or open-world hits with a player victim and no
         // player attacker, so creature damage and player damage never mix in one event.
         if (!Policy.EnabledModes.Contains(hit.Kind) || !double.IsFinite(hit.Timestamp) || !double.IsFinite(hit.HealthDamage) || hit.HealthDamage < 0
-            || hit.CreatureAttacker is { } badAttacker && (hit.Attacker is not null || hit.Victim is null || hit.Kind is not (EncounterKind.Boss or EncounterKind.Dungeon) || string.IsNullOrWhiteSpace(badAttacker.Name) || !Enum.IsDefined(badAttacker.Kind)))
+            || hit.CreatureAttacker is { } badAttacker && (hit.Attacker is not null || hit.Victim is null || hit.Kind is not (EncounterKind.Boss or EncounterKind.OpenWorld) || string.IsNullOrWhiteSpace(badAttacker.Name) || !Enum.IsDefined(badAttacker.Kind)))
             return null;
         ExpireDeduplication(hit.Timestamp);
         // A repeated EventId inside the window is dropped before any total changes, so resent
@@ -59,7 +59,7 @@ public sealed class EncounterTracker
         // timeout from joining a fight that should already be over.
         Tick(hit.Timestamp);
         Fight fight;
-        if (hit.Kind is EncounterKind.World or EncounterKind.Dungeon)
+        if (hit.Kind is EncounterKind.PvP or EncounterKind.OpenWorld)
         {
             // A hit belongs to every active fight of its kind that shares its target or source
             // entity or either player; matches sort by start so the oldest fight absorbs the rest.
@@ -71,7 +71,7 @@ public sealed class EncounterTracker
             {
                 // No match opens a fresh fight keyed by a new Guid, so open-world fights are only
                 // ever found by entity or player overlap, never by key.
-                var id = Begin(hit.Kind, Guid.NewGuid().ToString("N"), hit.Kind == EncounterKind.World ? "World PvP" : "Open-world PvE", hit.Timestamp, []);
+                var id = Begin(hit.Kind, Guid.NewGuid().ToString("N"), hit.Kind == EncounterKind.PvP ? "World PvP" : "Open-world PvE", hit.Timestamp, []);
                 target = _active[id!];
             }
             // Each newer match is folded into the oldest one and closed as Merged, so one hit can
@@ -96,13 +96,13 @@ public sealed class EncounterTracker
             existing.Damage += hit.HealthDamage;
             // Source keys carry a "c:" or "p:" prefix so a creature and a player cannot share a
             // breakdown; Details builds the same keys.
-            Sources(fight, "c:" + existing.EntityId).Record(hit.DamageSource, hit.HealthDamage, DamageTarget.Unknown);
+            Sources(fight, "c:" + existing.EntityId).Record(hit.DamageSource, hit.HealthDamage, DamageTarget.Other);
         }
         else if (hit.Attacker is { } attacker)
         {
             var player = AddPlayer(fight, attacker); player.Damage += hit.HealthDamage;
             if (hit.TargetClass == DamageTarget.Boss) player.BossDamage += hit.HealthDamage;
-            if (hit.TargetClass == DamageTarget.Summon) player.SummonDamage += hit.HealthDamage;
+            if (hit.TargetClass == DamageTarget.BossSummon) player.SummonDamage += hit.HealthDamage;
             Sources(fight, "p:" + attacker.Id).Record(hit.DamageSource, hit.HealthDamage, hit.TargetClass);
         }
         else { fight.Unknown += hit.HealthDamage; if (hit.TargetClass == DamageTarget.Boss) fight.UnknownBoss += hit.HealthDamage; }
@@ -136,7 +136,7 @@ public sealed class EncounterTracker
         // history entry, only the event.
         Finished?.Invoke(snapshot); FinishedForAudience?.Invoke(snapshot, (ulong[])[.. Audience(source)]);
     }
-    public void End(EncounterKind kind, string key, double now, EncounterStatus status = EncounterStatus.Ended)
+    public void End(EncounterKind kind, string key, double now, EncounterStatus status = EncounterStatus.Completed)
     { if (status is EncounterStatus.Active or EncounterStatus.Merged) throw new ArgumentOutOfRangeException(nameof(status)); var fight = _active.Values.FirstOrDefault(x => x.Kind == kind && x.Key == key); if (fight is not null) Complete(fight, now, status); }
     public void Tick(double now)
     {
@@ -144,7 +144,7 @@ public sealed class EncounterTracker
         // The array copy is needed because Complete removes from _active during the loop.
         // Timed-out fights end at their last hit, not at now; e.g. Last 100, timeout 30, tick at
         // 135 gives End 100.
-        foreach (var fight in _active.Values.Where(x => x.Kind is EncounterKind.World or EncounterKind.Dungeon).ToArray()) if (now - fight.Last >= Policy.TimeoutSeconds) Complete(fight, fight.Last, EncounterStatus.Ended);
+        foreach (var fight in _active.Values.Where(x => x.Kind is EncounterKind.PvP or EncounterKind.OpenWorld).ToArray()) if (now - fight.Last >= Policy.TimeoutSeconds) Complete(fight, fight.Last, EncounterStatus.Completed);
     }
     private void Complete(Fight fight, double now, EncounterStatus status)
     {

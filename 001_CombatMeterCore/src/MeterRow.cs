@@ -8,10 +8,10 @@ public static class MeterPresentation
 {
  /// <summary>
  /// Shares are hidden when only one player is listed. The unresolved row uses the boss-only
- /// leftover just for solo boss estimates under the known-boss filter, matching the total in Rank,
+ /// leftover just for boss fights under the boss-only filter, matching the total in Rank,
  /// and is added only when positive.
  /// </summary>
- public static MeterRow[] Players(EncounterSnapshot fight,BossTargetFilter filter){var showShares=fight.Players.Length>1;var rows=MeterState.Rank(fight,MeterMetric.Damage,filter).Select(x=>new MeterRow(x.Name,x.Team,x.Damage,x.Dps,showShares?x.Share:null,false,x.Id)).ToList();var unknown=fight.Kind==EncounterKind.BossSoloEstimate&&filter==BossTargetFilter.KnownBossOnly?fight.UnknownBossDamage:fight.UnknownDamage;if(unknown>0)rows.Add(new("Unresolved source",0,unknown,fight.DurationSeconds>0?unknown/fight.DurationSeconds:0,null,false));return rows.ToArray();}
+ public static MeterRow[] Players(EncounterSnapshot fight,BossTargetFilter filter){var showShares=fight.Players.Length>1;var rows=MeterState.Rank(fight,MeterMetric.Damage,filter).Select(x=>new MeterRow(x.Name,x.Team,x.Damage,x.Dps,showShares?x.Share:null,false,x.Id)).ToList();var unknown=fight.Kind==EncounterKind.Boss&&filter==BossTargetFilter.BossOnly?fight.UnknownBossDamage:fight.UnknownDamage;if(unknown>0)rows.Add(new("Unresolved source",0,unknown,fight.DurationSeconds>0?unknown/fight.DurationSeconds:0,null,false));return rows.ToArray();}
  /// <summary>
  /// Ties on damage fall back to name and then entity id, both ordinal, so the order stays stable
  /// between updates.

@@ -24,7 +24,7 @@ public sealed record CombatEvent(
 	double HealthDamage,
 	EncounterKind Kind,
 	string? EncounterKey = null,
-	DamageTarget TargetClass = DamageTarget.Auto,
+	DamageTarget TargetClass = DamageTarget.Other,
 	CreatureParticipant? CreatureAttacker = null,
 	DamageSource? DamageSource = null
 );

@@ -7,7 +7,7 @@ public sealed class SourceAccumulator
     public void Record(DamageSource source,double damage,DamageTarget target){
         // Zero or negative damage is dropped. Only Boss or Summon targets feed the matching
         // sub-total, so BossDamage plus SummonDamage never exceeds Damage.
-        if(damage<=0)return;Add(source??DamageSource.Unknown,damage,target==DamageTarget.Boss?damage:0,target==DamageTarget.Summon?damage:0);
+        if(damage<=0)return;Add(source??DamageSource.Unknown,damage,target==DamageTarget.Boss?damage:0,target==DamageTarget.BossSummon?damage:0);
     }
     private void Add(DamageSource source,double damage,double boss,double summon){
         // A blank id or name, or an undefined kind, is pooled into Unknown rather than creating

@@ -18,8 +18,8 @@ public sealed class SourceDetailState
     }
     public SourceRequestPacket? Poll(double now){
         var selection=Selection;if(selection==null||string.IsNullOrEmpty(_session))return null;
-        // Polling stops once available data exists for an encounter that is no longer Open.
-        var current=Current;if(current is{Available:true,Status:not EncounterStatus.Open})return null;
+        // Polling stops once available data exists for an encounter that is no longer Active.
+        var current=Current;if(current is{Available:true,Status:not EncounterStatus.Active})return null;
         if(now-_waitingSince>=5&&current==null)Message="Source details unavailable";
         // Requests go out at most every half second; the message flips to unavailable after 5
         // seconds with nothing cached.
@@ -35,7 +35,7 @@ public sealed class SourceDetailState
         if(packet.Available){
             // A valid packet has at most 130 rows (128 named plus Unknown and Other), unique ids,
             // non-negative finite values, and row sums that match the totals.
-            if(!Enum.IsDefined(packet.Kind)||!Enum.IsDefined(packet.Status)||packet.Status==EncounterStatus.Deleted||packet.Revision<=0||packet.Sources==null||packet.Sources.Length>130||string.IsNullOrWhiteSpace(packet.ActorName)||!Finite(packet.DurationSeconds)||!Finite(packet.Damage)||!Finite(packet.BossDamage)||!Finite(packet.SummonDamage)||packet.Sources.Any(x=>x==null||string.IsNullOrWhiteSpace(x.Id)||string.IsNullOrWhiteSpace(x.Name)||!Enum.IsDefined(x.Kind)||!Finite(x.Damage)||!Finite(x.BossDamage)||!Finite(x.SummonDamage)||x.BossDamage+x.SummonDamage>x.Damage+1e-6)||packet.Sources.Select(x=>x.Id).Distinct().Count()!=packet.Sources.Length||!Close(packet.Sources.Sum(x=>x.Damage),packet.Damage)||!Close(packet.Sources.Sum(x=>x.BossDamage),packet.BossDamage)||!Close(packet.Sources.Sum(x=>x.SummonDamage),packet.SummonDamage))return false;
+            if(!Enum.IsDefined(packet.Kind)||!Enum.IsDefined(packet.Status)||packet.Status==EncounterStatus.Merged||packet.Revision<=0||packet.Sources==null||packet.Sources.Length>130||string.IsNullOrWhiteSpace(packet.ActorName)||!Finite(packet.DurationSeconds)||!Finite(packet.Damage)||!Finite(packet.BossDamage)||!Finite(packet.SummonDamage)||packet.Sources.Any(x=>x==null||string.IsNullOrWhiteSpace(x.Id)||string.IsNullOrWhiteSpace(x.Name)||!Enum.IsDefined(x.Kind)||!Finite(x.Damage)||!Finite(x.BossDamage)||!Finite(x.SummonDamage)||x.BossDamage+x.SummonDamage>x.Damage+1e-6)||packet.Sources.Select(x=>x.Id).Distinct().Count()!=packet.Sources.Length||!Close(packet.Sources.Sum(x=>x.Damage),packet.Damage)||!Close(packet.Sources.Sum(x=>x.BossDamage),packet.BossDamage)||!Close(packet.Sources.Sum(x=>x.SummonDamage),packet.SummonDamage))return false;
             // A lower or equal revision never replaces available data, so a stale server view
             // cannot overwrite a newer one.
             var current=Current;if(current is{Available:true}&&packet.Revision<=current.Revision)return false;
@@ -51,9 +51,9 @@ public sealed class SourceDetailState
     private static bool Finite(double value)=>double.IsFinite(value)&&value>=0;
     private static bool Close(double a,double b)=>Math.Abs(a-b)<=Math.Max(1e-6,Math.Abs(b)*1e-9);
     public static SourceRow[] Rank(SourceResponsePacket detail,BossTargetFilter filter){
-        // The boss-only view applies only to players in Normal encounters, e.g. 300 boss of 1200
+        // The boss-only view applies only to players in Boss encounters, e.g. 300 boss of 1200
         // total shows a 25% share of boss damage.
-        var bossOnly=detail.ActorKind==DetailActorKind.Player&&detail.Kind==EncounterKind.Normal&&filter==BossTargetFilter.Boss;
+        var bossOnly=detail.ActorKind==DetailActorKind.Player&&detail.Kind==EncounterKind.Boss&&filter==BossTargetFilter.BossOnly;
         double Selected(SourceTotals x)=>bossOnly?x.BossDamage:x.Damage;
         double total=bossOnly?detail.BossDamage:detail.Damage;
         return detail.Sources.Select(x=>{var v=Selected(x);return new SourceRow(x.Id,x.Name,x.Kind,x.PrefabHash,v,detail.DurationSeconds>0?v/detail.DurationSeconds:0,total>0?v/total:0);}).Where(x=>x.Damage>0).OrderByDescending(x=>x.Damage).ThenBy(x=>x.Id,StringComparer.Ordinal).ToArray();

@@ -6,9 +6,9 @@ namespace CombatMeter.Core;
 public sealed class TrackingPolicy
 {
 	/// <summary>
-	/// All four encounter kinds are recorded unless replaced.
+	/// All encounter kinds are recorded unless replaced.
 	/// </summary>
-	public HashSet<EncounterKind> EnabledModes { get; init; } = new() { EncounterKind.Personal, EncounterKind.Group, EncounterKind.Faction, EncounterKind.World };
+	public HashSet<EncounterKind> EnabledModes { get; init; } = new(Enum.GetValues<EncounterKind>());
 	/// <summary>
 	/// Idle seconds before an encounter ends.
 	/// </summary>

@@ -12,7 +12,7 @@ public enum DetailActorKind { Player,Creature }
 public enum EncounterKind { Boss,Arena,Duel,PvP,OpenWorld }
 public enum EncounterStatus { Active,Completed,Reset,Cancelled,Merged }
 public enum BossTargetFilter { BossAndSummons,BossOnly }
-public enum DamageSourceKind { Ability,Weapon,Debuff,Proc,Summon,Unknown,Other }
+public enum DamageSourceKind { Ability,Weapon,Debuff,Proc,Summon,Unknown,Other,Healing,Incoming,Creature,SpellTarget,ProjectileTarget }
 public enum CreatureKind { Monster,Boss,BossSummon }
 public enum MeterMetric { Damage,Dps }
 public static class Protocol {
