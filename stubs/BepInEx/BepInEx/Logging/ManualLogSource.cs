@@ -1,0 +1,15 @@
+// Stand-in for BepInEx.Logging.ManualLogSource: a named log source that writes its lines to standard output.
+namespace BepInEx.Logging;
+
+public class ManualLogSource
+{
+    public ManualLogSource(string sourceName) => SourceName = sourceName;
+
+    public string SourceName { get; }
+
+    public void Log(LogLevel level, object data) => Console.WriteLine($"[{level,-7}:{SourceName,10}] {data}");
+    public void LogError(object data) => Log(LogLevel.Error, data);
+    public void LogWarning(object data) => Log(LogLevel.Warning, data);
+    public void LogInfo(object data) => Log(LogLevel.Info, data);
+    public void LogDebug(object data) => Log(LogLevel.Debug, data);
+}

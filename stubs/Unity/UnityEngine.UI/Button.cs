@@ -1,0 +1,6 @@
+// Stand-in for UnityEngine.UI.Button: a selectable control.
+namespace UnityEngine.UI;
+
+public class Button : Selectable
+{
+}

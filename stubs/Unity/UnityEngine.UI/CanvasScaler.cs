@@ -1,0 +1,11 @@
+// Stand-in for UnityEngine.UI.CanvasScaler: how a canvas is scaled to the screen.
+using UnityEngine;
+
+namespace UnityEngine.UI;
+
+public class CanvasScaler : MonoBehaviour
+{
+    public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
+
+    public ScaleMode uiScaleMode { get; set; }
+}

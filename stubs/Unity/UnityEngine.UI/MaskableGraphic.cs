@@ -1,0 +1,7 @@
+// Stand-in for UnityEngine.UI.MaskableGraphic: a graphic that masks may clip.
+namespace UnityEngine.UI;
+
+public class MaskableGraphic : Graphic
+{
+    public bool maskable { get; set; } = true;
+}

@@ -1,0 +1,6 @@
+// Stand-in for UnityEngine.Font: a named font asset (no glyphs).
+namespace UnityEngine;
+
+public class Font : Object
+{
+}

@@ -1,0 +1,7 @@
+// Stand-in for ProjectM.StatType: the stat a change applies to.
+namespace ProjectM;
+
+public enum StatType
+{
+    Health
+}

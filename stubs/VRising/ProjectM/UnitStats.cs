@@ -1,0 +1,6 @@
+// Stand-in for ProjectM's UnitStats component: marks an entity with combat stats.
+namespace ProjectM;
+
+public struct UnitStats
+{
+}
