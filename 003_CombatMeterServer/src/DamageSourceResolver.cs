@@ -66,7 +66,7 @@ internal sealed class DamageSourceResolver
             if (Has<PlayerCharacter>(current) || (Has<Health>(current) && Has<Movement>(current))) break;
             if (Has<Buff>(current) && Read<Buff>(current).BuffEffectType == BuffEffectType.Buff)
             {
-                fallback = Describe(current, DamageSourceKind.Effect);
+                fallback = Describe(current, DamageSourceKind.Proc);
                 break;
             }
             if (Has<AbilityOwner>(current))
@@ -132,7 +132,7 @@ internal sealed class DamageSourceResolver
         var hash = Read<PrefabGUID>(entity).GuidHash;
         var raw = RawName(hash);
         if (IsWeapon(entity)) return Describe(entity, DamageSourceKind.Weapon);
-        if (Has<Buff>(entity)) return Describe(entity, DamageSourceKind.Buff);
+        if (Has<Buff>(entity)) return Describe(entity, DamageSourceKind.Debuff);
         // Plain prefabs without weapon or buff data are named only when their raw name starts with
         // "AB_".
         return raw.StartsWith("AB_", StringComparison.Ordinal) ? Describe(entity, DamageSourceKind.Ability) : null;

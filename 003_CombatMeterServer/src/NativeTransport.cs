@@ -49,7 +49,7 @@ internal sealed class NativeTransport : IDisposable
 
         // Frames are reassembled per peer, so a partial message returns no packet until its last
         // frame arrives.
-        var packet = peer.Inbox.Receive(frame, inboundChannel: null, registration: true, now, out var channel);
+        var packet = peer.Inbox.Receive(frame, expectedChannel: null, serverbound: true, now, out var channel);
         if (packet is RegistrationPacket registration)
         {
             // Registrations closer than two seconds apart are ignored so a client cannot force

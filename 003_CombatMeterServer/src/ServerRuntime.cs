@@ -214,7 +214,7 @@ sealed class ServerRuntime : IDisposable {
         var targetEntity = Key(change.Entity); var sourceEntity = Key(change.Source);
         EncounterKind kind;
         string? contestKey = null;
-        DamageTarget targetRole = DamageTarget.None;
+        DamageTarget targetRole = DamageTarget.Other;
         // A contest member who is hit only counts if the attacker resolves to a player in the same
         // contest. Hits from outsiders or creatures are dropped. Both sides take their contest
         // teams.
@@ -227,7 +227,7 @@ sealed class ServerRuntime : IDisposable {
             if (player is { } p) {
                 // Self-damage is not recorded.
                 if (victim.Id == p.Id) return;
-                kind = EncounterKind.Pvp;
+                kind = EncounterKind.PvP;
             }
             else if (sourceCreature is { Boss: { } sourceBoss }) {
                 var boss = new Entity { Index = sourceBoss.Index, Version = sourceBoss.Version };
@@ -235,21 +235,21 @@ sealed class ServerRuntime : IDisposable {
                 var bossHealth = Read<Health>(boss);
                 if (bossHealth.IsDead || bossHealth.Value <= 0) return;
                 BeginBoss(boss, now, target);
-                kind = EncounterKind.Pve; contestKey = BossKey(boss);
+                kind = EncounterKind.Boss; contestKey = BossKey(boss);
             }
             else {
                 // A player hit by an ordinary creature is only recorded when the creature chain
                 // resolves. Other unowned damage to players is ignored.
                 if (!sourceCreature.HasValue) return;
-                kind = EncounterKind.Unknown;
+                kind = EncounterKind.OpenWorld;
             }
         } else {
             if (TryBossOwner(change.Entity, out var boss)) {
                 // Creatures hitting a boss or its parts, such as summons or other bosses, do not
                 // open or feed the boss encounter. Only player or unresolved sources do.
                 if (player is null && sourceCreature.HasValue) return;
-                kind = EncounterKind.Pve; contestKey = BossKey(boss);
-                targetRole = Key(boss) == targetEntity ? DamageTarget.BossHealth : DamageTarget.BossPart;
+                kind = EncounterKind.Boss; contestKey = BossKey(boss);
+                targetRole = Key(boss) == targetEntity ? DamageTarget.Boss : DamageTarget.BossSummon;
                 BeginBoss(boss, now, player);
             }
             else {
@@ -257,7 +257,7 @@ sealed class ServerRuntime : IDisposable {
                 // something that moves and is not a resource node. Hits on structures and
                 // harvestables stay out of the totals.
                 if (!player.HasValue || !Has<Movement>(change.Entity) || Has<YieldResourcesOnDamageTaken>(change.Entity)) return;
-                kind = EncounterKind.Unknown;
+                kind = EncounterKind.OpenWorld;
             }
         }
         if (Tracker.Record(new CombatEvent($"{sourceEntity}:{targetEntity}:{++_serial}", now, sourceEntity, targetEntity, player, target, amount,
@@ -265,8 +265,8 @@ sealed class ServerRuntime : IDisposable {
         if (_audit.Value && amount > 0) _plugin.Log.LogInfo($"[CombatMeter:DamageSource] source={source.Id} name={source.Name} statEntity={change.StatChangeEntity.Index}:{change.StatChangeEntity.Version} amount={amount:R}");
         // Only a hit that drops the boss's own health to zero ends the encounter at once. Damage
         // to boss parts leaves it to PollBosses.
-        if (kind == EncounterKind.Pve && targetRole == DamageTarget.BossHealth && after <= 0) {
-            Tracker.End(kind, contestKey!, now, EncounterStatus.Finished); _bosses.Remove(targetEntity);
+        if (kind == EncounterKind.Boss && targetRole == DamageTarget.Boss && after <= 0) {
+            Tracker.End(kind, contestKey!, now, EncounterStatus.Completed); _bosses.Remove(targetEntity);
         }
     }
 
@@ -281,7 +281,7 @@ sealed class ServerRuntime : IDisposable {
             if (Has<PlayerCharacter>(current)) break;
             if (Has<Health>(current) && (Has<Movement>(current) || Has<VBloodUnit>(current) || Has<UnitStats>(current)) && !Has<YieldResourcesOnDamageTaken>(current)) {
                 var isBoss = TryBossOwner(current, out var boss);
-                var kind = Has<VBloodUnit>(current) ? CreatureKind.VBlood : isBoss ? CreatureKind.BossMinion : CreatureKind.WildMonster;
+                var kind = Has<VBloodUnit>(current) ? CreatureKind.Boss : isBoss ? CreatureKind.BossSummon : CreatureKind.Monster;
                 var participant = new CreatureParticipant(Key(current), CreatureName(current, kind), kind, isBoss ? Key(boss) : null);
                 // Every entity walked through, such as a projectile or summon, is cached to the
                 // same creature. Later hits from them skip the walk.
@@ -305,7 +305,7 @@ sealed class ServerRuntime : IDisposable {
             }
             if (_prefabNames.TryGetValue(guid.GuidHash, out var mapped)) return mapped;
         }
-        return kind == CreatureKind.VBlood ? "V Blood boss" : kind == CreatureKind.BossMinion ? "Boss summon" : "Monster";
+        return kind == CreatureKind.Boss ? "V Blood boss" : kind == CreatureKind.BossSummon ? "Boss summon" : "Monster";
     }
 
     private bool TryContestForPlayer(ulong id, string contestKey, out (EncounterKind Kind, string Key, int Team) result) {
@@ -321,7 +321,7 @@ sealed class ServerRuntime : IDisposable {
         _bosses[Key(boss)] = boss;
         var name = Has<NameableInteractable>(boss) ? Read<NameableInteractable>(boss).Name.ToString() : "V Blood encounter";
         if (string.IsNullOrWhiteSpace(name)) name = "V Blood encounter";
-        Tracker.Begin(EncounterKind.Pve, BossKey(boss), name, now, player is null ? Array.Empty<Participant>() : new[] { player.Value });
+        Tracker.Begin(EncounterKind.Boss, BossKey(boss), name, now, player is null ? Array.Empty<Participant>() : new[] { player.Value });
     }
     private bool TryBossOwner(Entity entity, out Entity boss) {
         var key = Key(entity);
@@ -353,16 +353,16 @@ sealed class ServerRuntime : IDisposable {
                     // combat entered at 100 and seen at 103 gives a start of 100.
                     var startedAt = Has<BehaviourTreeStateMetadata>(entity) ? Read<BehaviourTreeStateMetadata>(entity).LastChangeTime : now;
                     BeginBoss(entity, Math.Min(now, startedAt), players[0]);
-                    Tracker.AddParticipants(EncounterKind.Pve, BossKey(entity), players);
+                    Tracker.AddParticipants(EncounterKind.Boss, BossKey(entity), players);
                 }
             }
         }
         foreach (var pair in _bosses.ToArray()) {
             var entity = pair.Value;
-            // A boss that dies or loses its Health ends as Finished. One that returns to its start
-            // position ends as Stale.
-            if (!Has<Health>(entity) || Read<Health>(entity).IsDead || Read<Health>(entity).Value <= 0) { Tracker.End(EncounterKind.Pve, BossKey(entity), now, EncounterStatus.Finished); _bosses.Remove(pair.Key); continue; }
-            if (Has<BehaviourTreeState>(entity) && Read<BehaviourTreeState>(entity).Value == GenericEnemyState.ReturnToStartPosition) { Tracker.End(EncounterKind.Pve, BossKey(entity), now, EncounterStatus.Stale); _bosses.Remove(pair.Key); }
+            // A boss that dies or loses its Health ends as Completed. One that returns to its start
+            // position ends as Reset.
+            if (!Has<Health>(entity) || Read<Health>(entity).IsDead || Read<Health>(entity).Value <= 0) { Tracker.End(EncounterKind.Boss, BossKey(entity), now, EncounterStatus.Completed); _bosses.Remove(pair.Key); continue; }
+            if (Has<BehaviourTreeState>(entity) && Read<BehaviourTreeState>(entity).Value == GenericEnemyState.ReturnToStartPosition) { Tracker.End(EncounterKind.Boss, BossKey(entity), now, EncounterStatus.Reset); _bosses.Remove(pair.Key); }
         }
     }
 
@@ -376,7 +376,7 @@ sealed class ServerRuntime : IDisposable {
             var instance = Read<ContestInstance>(entity);
             if (instance.CurrentContestState != ContestInstance.ContestState.InProgress) continue;
             var key = Key(entity); seen.Add(key);
-            var kind = Has<DuelInstance>(entity) ? EncounterKind.Duel : EncounterKind.CastleArena;
+            var kind = Has<DuelInstance>(entity) ? EncounterKind.Duel : EncounterKind.Arena;
             // The key includes ActiveId. A new round on the same contest entity gets a new key,
             // and the old round is finished below.
             var contestKey = $"contest:{entity.Index}:{entity.Version}:{instance.ActiveId}";
@@ -391,17 +391,17 @@ sealed class ServerRuntime : IDisposable {
                     }
                 }
             }
-            if (_contests.TryGetValue(key, out var current) && current.Key != contestKey) Tracker.End(current.Kind, current.Key, now, EncounterStatus.Finished);
+            if (_contests.TryGetValue(key, out var current) && current.Key != contestKey) Tracker.End(current.Kind, current.Key, now, EncounterStatus.Completed);
             _contests[key] = (kind, contestKey);
             // Combat starts after the countdown, capped at now. For example, StartTime 50 with
             // StartDuration 5 gives 55.
             double started = instance.StartTime + instance.StartDuration;
             Tracker.Begin(kind, contestKey, kind == EncounterKind.Duel ? "Duel" : "Castle arena", Math.Min(now, started), participants);
-            if (kind == EncounterKind.CastleArena) Tracker.SetObservers(kind, contestKey, ArenaObservers(entity, instance.Creator));
+            if (kind == EncounterKind.Arena) Tracker.SetObservers(kind, contestKey, ArenaObservers(entity, instance.Creator));
         }
         // Contests that are no longer in progress, or no longer exist, are finished here if no end
         // event has already closed them.
-        foreach (var stale in _contests.Where(x => !seen.Contains(x.Key)).ToArray()) { Tracker.End(stale.Value.Kind, stale.Value.Key, now, EncounterStatus.Finished); _contests.Remove(stale.Key); }
+        foreach (var stale in _contests.Where(x => !seen.Contains(x.Key)).ToArray()) { Tracker.End(stale.Value.Kind, stale.Value.Key, now, EncounterStatus.Completed); _contests.Remove(stale.Key); }
     }
     private IEnumerable<ulong> ArenaObservers(Entity contest, Entity creator) {
         var prefabs = _world.GetExistingSystemManaged<PrefabCollectionSystem>();
@@ -429,13 +429,13 @@ sealed class ServerRuntime : IDisposable {
         // End events carry only an id, which is matched against the final segment of the contest
         // key.
         foreach (var entry in _contests.Where(x => x.Value.Key.EndsWith(":" + id, StringComparison.Ordinal)).ToArray()) {
-            Tracker.End(entry.Value.Kind, entry.Value.Key, now, cancelled ? EncounterStatus.Cancelled : EncounterStatus.Finished);
+            Tracker.End(entry.Value.Kind, entry.Value.Key, now, cancelled ? EncounterStatus.Cancelled : EncounterStatus.Completed);
             _contests.Remove(entry.Key);
             foreach (var playerKey in _contestPlayers.Where(x => x.Value.Key == entry.Value.Key).Select(x => x.Key).ToArray()) _contestPlayers.Remove(playerKey);
         }
     }
     internal void ContestEnded(Entity contestEntity, bool cancelled) {
-        if (_contests.Remove(Key(contestEntity), out var current)) Tracker.End(current.Kind, current.Key, Now, cancelled ? EncounterStatus.Cancelled : EncounterStatus.Finished);
+        if (_contests.Remove(Key(contestEntity), out var current)) Tracker.End(current.Kind, current.Key, Now, cancelled ? EncounterStatus.Cancelled : EncounterStatus.Completed);
     }
     private void OnFinished(EncounterSnapshot snapshot, IReadOnlyCollection<ulong> audience) => Transport.PublishFinal(snapshot, audience);
     private void ResetWorld() {

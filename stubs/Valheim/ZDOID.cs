@@ -1,0 +1,15 @@
+// Stand-in for Valheim's ZDOID: a network object id made of its creator's session id and a counter.
+public readonly struct ZDOID : System.IEquatable<ZDOID>
+{
+    public static readonly ZDOID None = default;
+    public ZDOID(long userID, uint id) { UserID = userID; ID = id; }
+    public long UserID { get; }
+    public uint ID { get; }
+    public bool IsNone() => UserID == 0 && ID == 0;
+    public bool Equals(ZDOID other) => UserID == other.UserID && ID == other.ID;
+    public override bool Equals(object obj) => obj is ZDOID other && Equals(other);
+    public override int GetHashCode() => UserID.GetHashCode() ^ ID.GetHashCode();
+    public static bool operator ==(ZDOID a, ZDOID b) => a.Equals(b);
+    public static bool operator !=(ZDOID a, ZDOID b) => !a.Equals(b);
+    public override string ToString() => UserID + ":" + ID;
+}
