@@ -185,7 +185,7 @@ internal sealed class ClientRuntime : IDisposable
             "Display", "ShowEnemies", true,
             "Show a separate list of monster and boss damage dealt to players.");
         Filter = plugin.Config.Bind(
-            "Display", "BossTargets", BossTargetFilter.Both,
+            "Display", "BossTargets", BossTargetFilter.BossAndSummons,
             "Count the boss alone or the boss and its summons.");
         foreach (var mode in Enum.GetValues<EncounterKind>())
         {

@@ -540,7 +540,7 @@ internal sealed class NativeHud : IDisposable
             // A row is selectable only if it names a player or a creature. An entry with id 0 and
             // an empty creature id gets no selection and its button is disabled.
             row.Selection = fight != null && (entry.PlayerId != 0 || entry.CreatureId.Length != 0)
-                ? new DetailSelection(fight.Id, enemy ? DetailActorKind.Enemy : DetailActorKind.Player, entry.PlayerId, entry.CreatureId)
+                ? new DetailSelection(fight.Id, enemy ? DetailActorKind.Creature : DetailActorKind.Player, entry.PlayerId, entry.CreatureId)
                 : null;
             row.ActorName = entry.Name;
             row.EncounterLabel = fight?.Label ?? "";
@@ -680,7 +680,7 @@ internal sealed class NativeHud : IDisposable
             // every mode shows "waiting".
             var enabled = _runtime.State.Policy?.EnabledModes.Contains(mode) == true;
             button.interactable = enabled;
-            var name = mode == EncounterKind.WorldBoss ? "World" : mode.ToString();
+            var name = mode == EncounterKind.OpenWorld ? "World" : mode.ToString();
             label.text = _runtime.State.Policy == null ? $"{name}: waiting"
                 : enabled ? $"{name}: {(_runtime.Modes[mode].Value ? "shown" : "hidden")}"
                 : $"{name}: server off";
@@ -697,7 +697,7 @@ internal sealed class NativeHud : IDisposable
 
     private void CycleFilter()
     {
-        _runtime.Filter.Value = _runtime.Filter.Value == BossTargetFilter.BossOnly ? BossTargetFilter.BossAndLinked : BossTargetFilter.BossOnly;
+        _runtime.Filter.Value = _runtime.Filter.Value == BossTargetFilter.BossOnly ? BossTargetFilter.BossAndSummons : BossTargetFilter.BossOnly;
         Refresh();
     }
 
@@ -807,7 +807,7 @@ internal sealed class NativeHud : IDisposable
             row.Bar.color = new(visual.Color.r, visual.Color.g, visual.Color.b, .55f);
             row.SourceMarker.color = visual.Color;
             row.Name.color = Color.Lerp(visual.Color, Color.white, .55f);
-            row.Name.text = visual.Label;
+            row.Name.text = visual.Name;
             row.Icon.sprite = visual.Icon;
             row.Icon.gameObject.SetActive(visual.Icon != null);
             row.Name.rectTransform.anchoredPosition = new(visual.Icon != null ? 35 : 9, -2);
@@ -1104,7 +1104,7 @@ internal sealed class NativeHud : IDisposable
                     : string.Join("\n", rows.Take(5).Select(x =>
                     {
                         var visual = _sourceVisuals.Get(x);
-                        return $"<color=#{ColorUtility.ToHtmlStringRGB(visual.Color)}>{TooltipText(visual.Label)}</color>: {x.Damage:N0} · {x.Share:P1}";
+                        return $"<color=#{ColorUtility.ToHtmlStringRGB(visual.Color)}>{TooltipText(visual.Name)}</color>: {x.Damage:N0} · {x.Share:P1}";
                     }));
                 // The tooltip lists at most 5 sources. With 8 rows it shows 5 lines plus "+ 3 more
                 // sources".

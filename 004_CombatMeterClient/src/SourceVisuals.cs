@@ -57,8 +57,8 @@ internal sealed class SourceVisuals
             name.Contains("Storm", StringComparison.OrdinalIgnoreCase) ? new(.95f, .79f, .3f) :
             name.Contains("Unholy", StringComparison.OrdinalIgnoreCase) ? new(.51f, .81f, .3f) :
             name.Contains("Illusion", StringComparison.OrdinalIgnoreCase) ? new(.3f, .83f, .7f) :
-            kind switch { DamageSourceKind.Weapon => new(.87f, .43f, .29f), DamageSourceKind.Spell => new(.73f, .53f, .93f),
-                DamageSourceKind.Condition => new(.32f, .78f, .66f), _ => new(.36f, .64f, .92f) };
+            kind switch { DamageSourceKind.Weapon => new(.87f, .43f, .29f), DamageSourceKind.Ability => new(.73f, .53f, .93f),
+                DamageSourceKind.Debuff => new(.32f, .78f, .66f), _ => new(.36f, .64f, .92f) };
         // The hash and kind are mixed into fixed noise so each source gets a small stable shift in
         // hue and brightness.
         var noise = unchecked((uint)(hash * -1640531535) + (uint)kind * 0x85ebca77);

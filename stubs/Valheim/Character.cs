@@ -57,7 +57,13 @@ public class Character : MonoBehaviour
         if (total <= 0f) return;
         m_lastHit = hit;
         m_health = Mathf.Max(0f, m_health - total);
-        if (m_health <= 0f) OnDeath();
+    }
+
+    /// <summary>The owner notices an emptied health bar on its next physics frame.</summary>
+    public void FixedUpdate()
+    {
+        var view = GetComponent<ZNetView>();
+        if (!m_dead && m_health <= 0f && view && view.IsOwner()) OnDeath();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
