@@ -41,7 +41,7 @@ namespace DiagnosticDamageProbe.History
                     }
                     else
                     {
-                        string status = result.Status == HistoryReadStatus.Success
+                        string status = result.Status == HistoryReadStatus.Ok
                             ? "Success" : "Failed";
                         message = "CombatHistoryReadProbe kind=" + kind +
                             " status=" + status +

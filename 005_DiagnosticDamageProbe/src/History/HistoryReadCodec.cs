@@ -115,9 +115,9 @@ namespace DiagnosticDamageProbe.History
         internal static byte[] EncodeResponse(HistoryReadResult a) => Write(HistoryReadLimits.MaxResponseBytes, w =>
         {
             // The header is always written, even on failure, so the client can match the reply to
-            // its request and session. The query-specific body follows only on Success.
+            // its request and session. The query-specific body follows only on Ok.
             w.Write(HistoryReadLimits.Schema); Request(w, a.Request); w.Write((byte)a.Status); String(w, a.WorldIdentity, 22); w.Write(a.HostEpoch.ToByteArray()); w.Write(a.SessionId.ToByteArray()); w.Write(a.HistoryRevision); w.Write(a.SessionRevision);
-            if (a.Status != HistoryReadStatus.Success) return;
+            if (a.Status != HistoryReadStatus.Ok) return;
             switch (a.Request.Query)
             {
                 case HistoryQuery.Metadata: w.Write(a.TotalEncounterCount); Days(w, a.Days); Items(w, a.Items); break;
@@ -156,7 +156,7 @@ namespace DiagnosticDamageProbe.History
             var world = String(r, 22); if (!world.StartsWith("world-", StringComparison.Ordinal) || world.Length != 22 || !ulong.TryParse(world.Substring(6), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out _)) throw new InvalidDataException("World");
             var epoch = GuidRead(r); var session = GuidRead(r); if (epoch == Guid.Empty || session == Guid.Empty) throw new InvalidDataException("SessionHeader");
             long history = Counter(r), revision = Counter(r); int total = 0; IReadOnlyList<string> days = null; IReadOnlyList<HistoryListItem> items = null; CombatSessionSummary summary = null; HistoryEncounter detail = null; DailySummary daily = null;
-            if (st == HistoryReadStatus.Success)
+            if (st == HistoryReadStatus.Ok)
                 switch (q.Query)
                 {
                     // Metadata carries either no items or exactly two endpoint rows. With a single

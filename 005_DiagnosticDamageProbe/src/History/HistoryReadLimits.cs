@@ -40,7 +40,7 @@ namespace DiagnosticDamageProbe.History
         internal HistoryReadRequest(Guid connection, long request, Guid session, HistoryQuery query, int offset = 0, int limit = HistoryReadLimits.DefaultPage, string key = "") { ConnectionId = connection; RequestId = request; ExpectedSession = session; Query = query; Offset = offset; Limit = limit; Key = key; }
         internal void Validate()
         {
-            if (ConnectionId == Guid.Empty || RequestId <= 0 || Query < HistoryQuery.Metadata || Query > HistoryQuery.Detail || Key == null) throw new InvalidDataException("RequestHeader");
+            if (ConnectionId == Guid.Empty || RequestId <= 0 || Query < HistoryQuery.Metadata || Query > HistoryQuery.Daily || Key == null) throw new InvalidDataException("RequestHeader");
             // Only Page queries may set paging values. All other queries must keep the defaults,
             // offset 0 and limit 20, so each request has a single encoding.
             if (Offset < 0 || Offset > HistoryReadLimits.MaxOffset || Limit < 1 || Limit > HistoryReadLimits.MaxPage) throw new InvalidDataException("Pagination"); if (Query != HistoryQuery.Page && (Offset != 0 || Limit != HistoryReadLimits.DefaultPage)) throw new InvalidDataException("UnusedPagination");
@@ -60,12 +60,12 @@ namespace DiagnosticDamageProbe.History
         internal HistoryReadRequest Request { get; } internal HistoryReadStatus Status { get; } internal string WorldIdentity { get; }
         internal System.Guid HostEpoch { get; } internal System.Guid SessionId { get; } internal long HistoryRevision { get; } internal long SessionRevision { get; }
         internal int TotalEncounterCount { get; } internal System.Collections.Generic.IReadOnlyList<string> Days { get; } internal System.Collections.Generic.IReadOnlyList<HistoryListItem> Items { get; }
-        internal DiagnosticDamageProbe.Snapshot.CombatSessionSummary Session { get; } internal HistoryEncounter Detail { get; } internal DiagnosticDamageProbe.Snapshot.DailySummary Daily { get; }
+        internal DiagnosticDamageProbe.History.CombatSessionSummary Session { get; } internal HistoryEncounter Detail { get; } internal DiagnosticDamageProbe.History.DailySummary Daily { get; }
         /// <summary>
         /// Null lists are stored as empty read-only copies, so the encoders can count them without
         /// null checks.
         /// </summary>
-        internal HistoryReadResult(HistoryReadRequest request, HistoryReadStatus status, string world, System.Guid epoch, System.Guid session, long historyRevision, long sessionRevision, int total = 0, System.Collections.Generic.IReadOnlyList<string> days = null, System.Collections.Generic.IReadOnlyList<HistoryListItem> items = null, DiagnosticDamageProbe.Snapshot.CombatSessionSummary summary = null, HistoryEncounter detail = null, DiagnosticDamageProbe.Snapshot.DailySummary daily = null) { Request = request; Status = status; WorldIdentity = world; HostEpoch = epoch; SessionId = session; HistoryRevision = historyRevision; SessionRevision = sessionRevision; TotalEncounterCount = total; Days = new System.Collections.Generic.List<string>(days ?? System.Array.Empty<string>()).AsReadOnly(); Items = new System.Collections.Generic.List<HistoryListItem>(items ?? System.Array.Empty<HistoryListItem>()).AsReadOnly(); Session = summary; Detail = detail; Daily = daily; }
+        internal HistoryReadResult(HistoryReadRequest request, HistoryReadStatus status, string world, System.Guid epoch, System.Guid session, long historyRevision, long sessionRevision, int total = 0, System.Collections.Generic.IReadOnlyList<string> days = null, System.Collections.Generic.IReadOnlyList<HistoryListItem> items = null, DiagnosticDamageProbe.History.CombatSessionSummary summary = null, HistoryEncounter detail = null, DiagnosticDamageProbe.History.DailySummary daily = null) { Request = request; Status = status; WorldIdentity = world; HostEpoch = epoch; SessionId = session; HistoryRevision = historyRevision; SessionRevision = sessionRevision; TotalEncounterCount = total; Days = new System.Collections.Generic.List<string>(days ?? System.Array.Empty<string>()).AsReadOnly(); Items = new System.Collections.Generic.List<HistoryListItem>(items ?? System.Array.Empty<HistoryListItem>()).AsReadOnly(); Session = summary; Detail = detail; Daily = daily; }
         /// <summary>
         /// Keeps only the header fields, and the query-specific body is dropped, matching the
         /// encoder's header-only output for failures.

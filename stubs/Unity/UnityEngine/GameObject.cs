@@ -51,6 +51,8 @@ public sealed class GameObject : Object
 
     internal void Remove(Component component) => _components.Remove(component);
 
+    public static GameObject Find(string name) => s_All.FirstOrDefault(x => x.activeInHierarchy && x.name == name);
+
     /// <summary>Calls the named method (any access, no arguments) on every script of this object.</summary>
     public void SendMessage(string methodName)
     {
