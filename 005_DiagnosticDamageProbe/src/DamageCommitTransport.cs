@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using DiagnosticDamageProbe.History;
 using DiagnosticDamageProbe.Snapshot;
-using DiagnosticDamageProbe.Transport;
 
 namespace DiagnosticDamageProbe
 {
@@ -25,7 +24,7 @@ namespace DiagnosticDamageProbe
         /// </summary>
         private const byte HistoryMode = 0, StatisticsMode = 1, SnapshotMode = 2;
 
-        private sealed class Link { internal ZNetPeer Peer; internal ZRpc Rpc; internal Guid Connection; }
+        private sealed class Link { internal ZRpc Rpc; internal Guid Connection; }
         private sealed class Pending { internal Action<HistoryReadResult, string> Done; internal Guid Connection; internal double Due; }
 
         private readonly string _root;
@@ -56,9 +55,9 @@ namespace DiagnosticDamageProbe
         /// </summary>
         internal bool Ready => _host != 0;
 
-        internal DamageCommitTransport(string root, CombatDetailsStore details, Func<double> now = null)
+        internal DamageCommitTransport(string root, CombatDetailsStore details)
         {
-            _root = root; _details = details; _now = now ?? (() => UnityEngine.Time.unscaledTime);
+            _root = root; _details = details; _now = () => UnityEngine.Time.unscaledTime;
             HistoryCache = new HistoryReadCache(Plugin.TransportLog);
         }
 
@@ -115,7 +114,7 @@ namespace DiagnosticDamageProbe
                 if (!CompatibilityRuntime.IsReady(peer)) continue;
                 ZRpc rpc = peer.m_rpc; current.Add(rpc);
                 if (_hosted.ContainsKey(rpc)) continue;
-                var link = new Link { Peer = peer, Rpc = rpc };
+                var link = new Link { Rpc = rpc };
                 _hosted.Add(rpc, link);
                 rpc.Register<ZPackage>(RequestRpc, (sender, package) => { if (_hosted.TryGetValue(sender, out var from) && ReferenceEquals(from, link)) Serve(link, Bytes(package, HistoryReadLimits.MaxRequestBytes + 1)); });
             }

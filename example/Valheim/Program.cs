@@ -28,6 +28,7 @@ var player = Spawn<Player>("Player");
 player.m_playerID = 77; player.m_playerName = "Ragnar";
 Player.m_localPlayer = player;
 
+HistoryExample.MakeHistory(net.m_worldUID);
 Console.WriteLine("== Loading the plug-in");
 var plugin = Chainloader.Load<Plugin>();
 var pending = new List<Action>();
@@ -77,6 +78,8 @@ Console.WriteLine("== Releasing Left Alt");
 Press(KeyCode.LeftAlt, false);
 Frame();
 Console.WriteLine($"cursor={Cursor.lockState} visible={Cursor.visible} crosshair={hud.m_crosshair.gameObject.activeSelf}");
+
+HistoryExample.Run(plugin, Frame, pending.Add, Show);
 
 Console.WriteLine("== Unloading the plug-in");
 Chainloader.ManagerObject.SendMessage("OnDestroy");

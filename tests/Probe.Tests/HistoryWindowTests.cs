@@ -59,7 +59,7 @@ public sealed class HistoryWindowTests : IDisposable
     /// <summary>Clicks a point of the statistics panel, in its top-left coordinates.</summary>
     private void Click(float x, float y)
     {
-        var panel = UnityEngine.Object.FindObjectOfType<Canvas>().transform.Find("CombatStatisticsPanel");
+        var panel = GameObject.Find("CombatStatisticsCanvas").transform.Find("CombatStatisticsPanel");
         Input.mousePosition = panel.TransformPoint(new Vector3(x - 750, 500 - y, 0));
         Tap(KeyCode.Mouse0);
     }
@@ -67,14 +67,14 @@ public sealed class HistoryWindowTests : IDisposable
     /// <summary>Turns the wheel over a point of the statistics panel.</summary>
     private void Scroll(float x, float y, float wheel)
     {
-        var panel = UnityEngine.Object.FindObjectOfType<Canvas>().transform.Find("CombatStatisticsPanel");
+        var panel = GameObject.Find("CombatStatisticsCanvas").transform.Find("CombatStatisticsPanel");
         Input.mousePosition = panel.TransformPoint(new Vector3(x - 750, 500 - y, 0));
         Time.Advance(1f / 60);
         Input.mouseScrollDelta = new Vector2(0, wheel);
         Chainloader.ManagerObject.SendMessage("Update");
     }
 
-    private static Dictionary<string, Text> Window() => ProbeWorld.Texts("CombatStatisticsCanvas");
+    private static Dictionary<string, Text> Window() => GameObject.Find("CombatStatisticsCanvas").GetComponentsInChildren<Text>(true).ToDictionary(t => t.name);
     private static string Shown(string name) => Window()[name].gameObject.activeInHierarchy ? Window()[name].text : null;
 
     [Fact]
@@ -142,6 +142,31 @@ public sealed class HistoryWindowTests : IDisposable
         Tap(KeyCode.Escape);
         Assert.Null(Shown("Title"));
         Assert.False(Plugin.StatisticsInputCaptured);
+    }
+
+    [Fact]
+    public void AReadyClientPeerIsAnsweredAndHearsOfNewEncounters()
+    {
+        Start(earlier: 4);
+        var client = new ZRpc(); var local = new ZRpc(); ZRpc.Connect(local, client);
+        var handshake = new DiagnosticDamageProbe.Transport.CompatibilityHandshake(BuildInfo.Version, 2);
+        var replies = new List<byte[]>(); var notices = new List<byte[]>();
+        client.Register<ZPackage>(CompatibilityRuntime.Rpc, (rpc, package) => { byte[] reply = handshake.Receive(package.GetArray()); if (reply != null) rpc.Invoke(CompatibilityRuntime.Rpc, new ZPackage(reply)); });
+        client.Register<ZPackage>(DamageCommitTransport.ResponseRpc, (_, package) => replies.Add(package.GetArray()));
+        client.Register<ZPackage>(DamageCommitTransport.RevisionRpc, (_, package) => notices.Add(package.GetArray()));
+        client.Invoke(CompatibilityRuntime.Rpc, new ZPackage(handshake.Offer()));
+        _world.Net.OnNewConnection(new ZNetPeer(local, 5005, server: false));
+        var request = new HistoryReadRequest(Guid.NewGuid(), 1, Guid.Empty, HistoryQuery.Page, 0, 5);
+        for (int i = 0; i < 4; i++) { _world.Frame(); client.Update(); }
+        client.Invoke(DamageCommitTransport.RequestRpc, new ZPackage([1, .. HistoryReadCodec.EncodeRequest(request)]));
+        for (int i = 0; i < 2; i++) { _world.Frame(); client.Update(); }
+        HistoryReadResult page = StatisticsReadCodec.Decode(Assert.Single(replies)[1..]);
+        Assert.Equal(HistoryReadStatus.Ok, page.Status);
+        Assert.Equal(new[] { "2026-03-07", "2026-03-06", "2026-03-06", "2026-03-06" }, page.Items.Select(item => item.DayKey));
+        Finish(5);
+        client.Update();
+        StatisticsRevision revision = StatisticsSnapshotCodec.Revision(Assert.Single(notices));
+        Assert.Equal((request.ConnectionId, 1L, 1L), (revision.Connection, revision.History, revision.Summary));
     }
 
     [Fact]
