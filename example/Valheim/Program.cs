@@ -109,15 +109,18 @@ void Frame()
     net.Update();
 }
 
-// Prints the visible labels of a window, one line per row, cells left to right.
+// Prints the visible labels of a window in hierarchy order, panel by panel; labels side by side
+// on one row are joined left to right.
 static void Show(string canvas)
 {
     var root = GameObject.Find(canvas);
     if (!root || !root.transform.GetChild(0).gameObject.activeSelf) { Console.WriteLine($"[{canvas} hidden]"); return; }
-    var rows = root.GetComponentsInChildren<Text>()
-        .Where(t => t.text.Length > 0)
-        .GroupBy(t => Mathf.RoundToInt(-((RectTransform)t.transform).anchoredPosition.y / 4f))
-        .OrderBy(g => g.Key);
-    foreach (var row in rows)
-        Console.WriteLine("  " + string.Join(" | ", row.OrderBy(t => ((RectTransform)t.transform).anchoredPosition.x).Select(t => t.text)));
+    var line = new List<Text>();
+    void Flush() { if (line.Count > 0) Console.WriteLine("  " + string.Join(" | ", line.OrderBy(t => t.transform.position.x).Select(t => t.text))); line.Clear(); }
+    foreach (var text in root.GetComponentsInChildren<Text>().Where(t => t.text.Length > 0))
+    {
+        if (line.Count > 0 && Mathf.Abs(line[0].transform.position.y - text.transform.position.y) > 4f) Flush();
+        line.Add(text);
+    }
+    Flush();
 }
