@@ -5,7 +5,7 @@ public sealed class SourceAccumulator
     private readonly Dictionary<string, SourceTotals> _totals=[];
     private int _named;
     public void Record(DamageSource source,double damage,DamageTarget target){
-        // Zero or negative damage is dropped. Only Boss or Summon targets feed the matching
+        // Zero or negative damage is dropped. Only Boss or BossSummon targets feed the matching
         // sub-total, so BossDamage plus SummonDamage never exceeds Damage.
         if(damage<=0)return;Add(source??DamageSource.Unknown,damage,target==DamageTarget.Boss?damage:0,target==DamageTarget.BossSummon?damage:0);
     }

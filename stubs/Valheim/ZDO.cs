@@ -7,6 +7,5 @@ public class ZDO
     public ZDO(ZDOID uid, int prefab, long owner) { m_uid = uid; m_prefab = prefab; m_owner = owner; }
     public int GetPrefab() => m_prefab;
     public long GetOwner() => m_owner;
-    public void SetOwner(long owner) => m_owner = owner;
     public bool IsOwner() => m_owner != 0 && m_owner == ZDOMan.GetSessionID();
 }

@@ -5,7 +5,6 @@ public readonly struct ZDOID : System.IEquatable<ZDOID>
     public ZDOID(long userID, uint id) { UserID = userID; ID = id; }
     public long UserID { get; }
     public uint ID { get; }
-    public bool IsNone() => UserID == 0 && ID == 0;
     public bool Equals(ZDOID other) => UserID == other.UserID && ID == other.ID;
     public override bool Equals(object obj) => obj is ZDOID other && Equals(other);
     public override int GetHashCode() => UserID.GetHashCode() ^ ID.GetHashCode();

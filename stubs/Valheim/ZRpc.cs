@@ -10,7 +10,6 @@ public class ZRpc
     private ZRpc m_remote;
 
     public static void Connect(ZRpc a, ZRpc b) { a.m_remote = b; b.m_remote = a; }
-    public bool IsConnected() => m_remote != null;
     public void Close() { if (m_remote != null) m_remote.m_remote = null; m_remote = null; }
 
     public void Register(string name, Action<ZRpc> f) => m_functions[name] = (rpc, args) => f(rpc);

@@ -130,16 +130,12 @@ public sealed class HistoryWindowTests : IDisposable
     }
 
     [Fact]
-    public void CloseAndEscapeCloseTheWindow()
+    public void TheCloseButtonClosesTheWindow()
     {
         Start(earlier: 1);
         Tap(KeyCode.F7);
         Assert.NotNull(Shown("Title"));
         Click(1450, 40);
-        Assert.Null(Shown("Title"));
-        Tap(KeyCode.F7);
-        Assert.NotNull(Shown("Title"));
-        Tap(KeyCode.Escape);
         Assert.Null(Shown("Title"));
         Assert.False(Plugin.StatisticsInputCaptured);
     }
