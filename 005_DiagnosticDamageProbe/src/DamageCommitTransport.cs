@@ -78,6 +78,7 @@ namespace DiagnosticDamageProbe
                 if (Service is not null) BindPeers();
             }
             else BindServer();
+            if (_pending.Count == 0) return;
             double now = _now();
             foreach (var pair in new List<KeyValuePair<long, Pending>>(_pending))
                 if (now >= pair.Value.Due) Fail(pair.Key, "Timeout");

@@ -91,10 +91,9 @@ namespace DiagnosticDamageProbe
             bool ready = ServerReady();
             var key = _detailsKey.Value;
             bool held = _detailsHold.Update(ZInput.GetKeyDown(key), ZInput.GetKeyUp(key), true, Application.isFocused);
-            string language = Localization.instance?.GetSelectedLanguage() ?? "English";
             _details.Tick(Details, ready, held, Menu.IsVisible() || _statistics.Visible,
                 HostPlayerIdentity.ResolveLocal(ZDOMan.GetSessionID()) ?? 0, _uiScale.Value,
-                DetailsStrings.Resolve(key.ToString(), language));
+                key.ToString());
             _statistics.Tick(_transport, ready && _transport.Ready, ZInput.GetKeyDown(_statisticsKey.Value),
                 ZInput.GetKeyDown(KeyCode.Escape), Menu.IsVisible(), _uiScale.Value);
         }

@@ -41,12 +41,7 @@ public class Object
 
     public static T Instantiate<T>(T original) where T : Object
     {
-        if (original is not (GameObject or Component))
-        {
-            var copy = (T)original.MemberwiseClone();
-            copy.ResetIdentity();
-            return copy;
-        }
+        if (original is not (GameObject or Component)) return (T)original.CopyForClone();
         var source = original as GameObject ?? ((Component)(object)original).gameObject;
         var map = new Dictionary<Object, Object>(ReferenceEqualityComparer.Instance);
         var root = source.CloneTree(map);
