@@ -107,7 +107,15 @@ internal sealed class NativeTransport : IDisposable
             MessageBridge.SendClient(_world!, _user, frame);
     }
 
-    public void Register() => Send(new RegistrationPacket());
+    public void Register()
+    {
+        // Each registration opens a fresh channel, so a reloaded server, which numbers its
+        // messages from 1 again, is not taken for replays of the server before it.
+        _channel = Guid.NewGuid().ToString("N");
+        _inbox.Clear();
+        Send(new RegistrationPacket());
+    }
+
     public void RequestHistory(string sessionId) => Send(new HistoryRequestPacket { ServerSessionId = sessionId });
     public void RequestSources(SourceRequestPacket packet) => Send(packet);
 

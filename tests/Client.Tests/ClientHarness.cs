@@ -27,6 +27,8 @@ sealed class ClientHarness : IDisposable
     public readonly ClientChatSystem Chat;
     public readonly UICanvasBase Canvas;
     public readonly List<object> Received = [];
+    /// <summary>Where a real server is joined, it is handed each chat frame the client sends.</summary>
+    public Action<string>? Outgoing;
 
     public ClientHarness()
     {
@@ -95,7 +97,9 @@ sealed class ClientHarness : IDisposable
         var query = manager.CreateEntityQuery(ComponentType.ReadOnly<ChatMessageEvent>(), ComponentType.ReadOnly<SendNetworkEventTag>());
         foreach (var entity in query.ToEntityArray(Allocator.Temp).ToArray())
         {
-            var value = _serverInbox.Receive(manager.GetComponentData<ChatMessageEvent>(entity).MessageText.ToString(), null, true, Time.realtimeSinceStartupAsDouble, out var channel);
+            var text = manager.GetComponentData<ChatMessageEvent>(entity).MessageText.ToString();
+            Outgoing?.Invoke(text);
+            var value = _serverInbox.Receive(text, null, true, Time.realtimeSinceStartupAsDouble, out var channel);
             manager.DestroyEntity(entity);
             if (value == null) continue;
             _channel = channel;

@@ -1,4 +1,9 @@
+using CombatMeter.Runtime;
 using CombatMeter.Shared;
+using ProjectM.Network;
+using ProjectM.Scripting;
+using Unity.Collections;
+using Unity.Entities;
 using UnityEngine;
 
 public class ConnectionTests
@@ -25,5 +30,52 @@ public class ConnectionTests
         game.Frame();
         Assert.False(game.Window("CombatMeter Review").activeSelf);
         Assert.Equal("Waiting for server tracking", game.Texts("CombatMeter HUD")[0]);
+    }
+
+    [Fact]
+    public void AfterTheServerPlugInReloadsTheNextRegistrationIsAnsweredAndTheMeterShowsAgain()
+    {
+        using var game = new ClientHarness();
+        // The server game beside it: its clock and the same user, joined to the client by chat frames both ways.
+        var server = new World("Server");
+        var sm = server.EntityManager;
+        var clock = sm.CreateEntity(ComponentType.ReadWrite<ServerTime>());
+        var user = sm.CreateEntity(ComponentType.ReadWrite<User>());
+        sm.SetComponentData(user, new User { PlatformId = 7, IsConnected = true });
+        game.Outgoing = frame =>
+        {
+            var e = sm.CreateEntity(ComponentType.ReadWrite<ChatMessageEvent>(), ComponentType.ReadWrite<FromCharacter>());
+            sm.SetComponentData(e, new ChatMessageEvent { MessageText = new FixedString512Bytes(frame) });
+            sm.SetComponentData(e, new FromCharacter { User = user });
+            MessageBridge.Receive(sm, true);
+        };
+        void Frames(int count)
+        {
+            for (var i = 0; i < count; i++)
+            {
+                sm.SetComponentData(clock, new ServerTime { Time = Time.realtimeSinceStartupAsDouble });
+                var query = sm.CreateEntityQuery(ComponentType.ReadOnly<ChatMessageServerEvent>(), ComponentType.ReadOnly<SendEventToUser>());
+                foreach (var e in query.ToEntityArray(Allocator.Temp).ToArray())
+                {
+                    game.World.EntityManager.AddComponentData(game.World.EntityManager.CreateEntity(), sm.GetComponentData<ChatMessageServerEvent>(e));
+                    sm.DestroyEntity(e);
+                }
+                game.Frame();
+            }
+        }
+        var plugin = new CombatMeter.Server.Plugin();
+        plugin.Load();
+        Frames(5);
+        Assert.Contains("Connected", game.Texts("CombatMeter HUD"));
+        plugin.Unload();
+        Frames(2);
+        Assert.Contains("CombatMeter collector reloading", game.Texts("CombatMeter HUD"));
+        plugin = new CombatMeter.Server.Plugin();
+        plugin.Load();
+        Frames(55);
+        Assert.DoesNotContain("CombatMeter collector reloading", game.Texts("CombatMeter HUD"));
+        Assert.Contains("Connected", game.Texts("CombatMeter HUD"));
+        plugin.Unload();
+        server.Dispose();
     }
 }

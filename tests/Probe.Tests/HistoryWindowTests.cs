@@ -2,7 +2,9 @@ using System.Reflection;
 using BepInEx;
 using BepInEx.Bootstrap;
 using DiagnosticDamageProbe;
+using DiagnosticDamageProbe.Encounter;
 using DiagnosticDamageProbe.History;
+using DiagnosticDamageProbe.Snapshot;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -265,6 +267,24 @@ public sealed class HistoryClientTests : IDisposable
         Assert.Single(_console.m_chatBuffer);
         Assert.Contains("kind=Metadata status=Success reason=Ok ", _console.m_chatBuffer[0]);
         Assert.Contains(" world=world-0000000000000005 total=1 ", _console.m_chatBuffer[0]);
+    }
+
+    [Fact]
+    public void AnOversizeDailyReadEndsAtOnceWithPayloadTooLarge()
+    {
+        // Four fights of 64 players, each killing 40 kinds with long prefab names: the day's
+        // summary is past 1 MiB, so the host answers with its header-only fallback.
+        var epoch = Guid.NewGuid(); var day = HistoryData.Day1.AddDays(1);
+        for (int f = 0; f < 4; f++)
+        {
+            var kills = Enumerable.Range(0, 40).Select(k => new DetailsKill(k.ToString("D3") + new string('x', 125), 1)).ToArray();
+            var players = Enumerable.Range(1, 64).Select(i => new DetailsPlayer(f * 64 + i, "P" + i, 10, 1, 10, 0, new double[] { 10, 0, 0, 0, 0, 0, 0, 0, 0 }, 10, new DetailsDefense(0, 0, 0, 0, 0, 0, 0), kills)).ToArray();
+            var details = new CombatDetailsEncounter(epoch, f + 1, EncounterState.Finished, 10, false, players, kills.Select(k => new DetailsEnemy(k.PrefabId, 64, 64)).ToArray());
+            Assert.Equal(HistoryAddResult.Stored, _store.AddCompletedEncounter(new HistoryEncounter(details, day.AddMinutes(f).AddSeconds(-10), day.AddMinutes(f), day.AddMinutes(f).AddSeconds(1), "2026-03-08")));
+        }
+        _console.TryRunCommand("combatmeter_history daily 2026-03-08");
+        Frames();
+        Assert.Contains("kind=Daily status=Failed reason=PayloadTooLarge", Assert.Single(_console.m_chatBuffer));
     }
 
     [Fact]

@@ -150,7 +150,7 @@ namespace DiagnosticDamageProbe.History
         }
         internal static HistoryReadResult DecodeResponse(byte[] bytes) => Read(bytes, HistoryReadLimits.MaxResponseBytes, r =>
         {
-            Schema(r); var q = Request(r); var st = (HistoryReadStatus)r.ReadByte(); if (st > HistoryReadStatus.Unavailable) throw new InvalidDataException("Status");
+            Schema(r); var q = Request(r); var st = (HistoryReadStatus)r.ReadByte(); if (st > HistoryReadStatus.Unauthorized) throw new InvalidDataException("Status");
             // The world identity must be "world-" followed by exactly 16 hex digits, 22 characters
             // in total.
             var world = String(r, 22); if (!world.StartsWith("world-", StringComparison.Ordinal) || world.Length != 22 || !ulong.TryParse(world.Substring(6), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out _)) throw new InvalidDataException("World");

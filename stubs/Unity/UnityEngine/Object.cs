@@ -50,6 +50,8 @@ public class Object
             for (var type = component.GetType(); type != typeof(Object); type = type.BaseType!)
                 foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     if (field.GetValue(component) is Object value && map.TryGetValue(value, out var mapped)) field.SetValue(component, mapped);
+                    // Each copy holds its own lists, as each of Unity's copies gets its own serialized lists.
+                    else if (field.GetValue(component) is System.Collections.IList list && list.GetType().IsGenericType && list.GetType().GetGenericTypeDefinition() == typeof(List<>)) field.SetValue(component, Activator.CreateInstance(list.GetType(), list));
         return original is GameObject ? (T)(Object)root : (T)map[original];
     }
 
