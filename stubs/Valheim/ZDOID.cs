@@ -8,7 +8,5 @@ public readonly struct ZDOID : System.IEquatable<ZDOID>
     public bool Equals(ZDOID other) => UserID == other.UserID && ID == other.ID;
     public override bool Equals(object obj) => obj is ZDOID other && Equals(other);
     public override int GetHashCode() => UserID.GetHashCode() ^ ID.GetHashCode();
-    public static bool operator ==(ZDOID a, ZDOID b) => a.Equals(b);
-    public static bool operator !=(ZDOID a, ZDOID b) => !a.Equals(b);
     public override string ToString() => UserID + ":" + ID;
 }

@@ -21,7 +21,6 @@ public class ZNet : MonoBehaviour
     public List<ZNetPeer> GetPeers() => m_peers;
     public ZNetPeer GetServerPeer() => m_isServer ? null : m_peers.Find(p => p.m_server);
     public static void SetExternalError(ConnectionStatus error) => m_externalError = error;
-    public ConnectionStatus GetConnectionStatus() => m_externalError != ConnectionStatus.None ? m_externalError : m_connectionStatus;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnNewConnection(ZNetPeer peer)

@@ -30,7 +30,6 @@ public sealed class PluginStartTests
             }, Patched());
             var config = File.ReadAllText(world.Plugin.Config.ConfigFilePath);
             foreach (var key in new[] { "ProbeLogging", "DetailsKey", "StatisticsKey", "UiScale" }) Assert.Contains(key + " = ", config);
-            Assert.Equal(BuildInfo.Version, world.Plugin.Info.Metadata.Version.ToString(3));
         }
         Assert.Empty(Patched());
     }

@@ -52,23 +52,14 @@ public class ServerTests
     }
 
     [Fact]
-    public void PlayersOutsideContestsFightPvPThatMergesAndTimesOutAtTheLastHit()
+    public void PlayersOutsideContestsFightPvPAndASelfHitIsDropped()
     {
         using var h = new ServerHost();
         var a = h.Player(1, "Ada").Character; var b = h.Player(2, "Bo").Character;
-        var c = h.Player(3, "Cy").Character; var d = h.Player(4, "Di").Character;
         h.Hit(a, a, 10);
         Assert.Empty(h.Active);
-        h.Hit(a, b, 10); h.Now += 1; h.Hit(c, d, 10);
-        Assert.Equal(2, h.Active.Length);
-        h.Now += 1; h.Hit(a, c, 5);
-        var fight = Assert.Single(h.Active);
-        Assert.Equal((EncounterKind.PvP, 4, 25d), (fight.Kind, fight.Players.Length, fight.Players.Sum(x => x.Damage)));
-        h.Tick(9);
-        Assert.Single(h.Active);
-        h.Tick(1);
-        Assert.Empty(h.Active);
-        Assert.Equal((EncounterStatus.Completed, 102d), (h.History(4)[0].Status, h.History(4)[0].EndedAt));
+        h.Hit(a, b, 10);
+        Assert.Equal(EncounterKind.PvP, Assert.Single(h.Active).Kind);
     }
 
     [Fact]

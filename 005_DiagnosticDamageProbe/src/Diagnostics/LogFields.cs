@@ -16,7 +16,6 @@ namespace DiagnosticDamageProbe
         internal LogFields Flag(string key, bool value) { Set(key, value ? "true" : "false"); return this; }
         internal LogFields Number(string key, long value) { Set(key, value.ToString(CultureInfo.InvariantCulture)); return this; }
         internal LogFields Number(string key, float value) { Set(key, value.ToString("R", CultureInfo.InvariantCulture)); return this; }
-        internal LogFields Number(string key, double value) { Set(key, value.ToString("R", CultureInfo.InvariantCulture)); return this; }
 
         private void Set(string key, string value)
         {

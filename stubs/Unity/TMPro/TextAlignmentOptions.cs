@@ -1,4 +1,4 @@
 // Stand-in for TMPro.TextAlignmentOptions.
 namespace TMPro;
 
-public enum TextAlignmentOptions { TopLeft, Top, TopRight, Left, Center, Right, MidlineLeft, Midline, MidlineRight, BottomLeft, Bottom, BottomRight }
+public enum TextAlignmentOptions { TopLeft, Center = 4, MidlineLeft = 6, MidlineRight = 8 }

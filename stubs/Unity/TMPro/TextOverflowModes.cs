@@ -1,4 +1,4 @@
 // Stand-in for TMPro.TextOverflowModes.
 namespace TMPro;
 
-public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }
+public enum TextOverflowModes { Ellipsis = 1 }

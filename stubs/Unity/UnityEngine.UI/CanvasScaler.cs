@@ -5,7 +5,7 @@ namespace UnityEngine.UI;
 
 public class CanvasScaler : MonoBehaviour
 {
-    public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
+    public enum ScaleMode { ConstantPixelSize }
 
     public ScaleMode uiScaleMode { get; set; }
 }

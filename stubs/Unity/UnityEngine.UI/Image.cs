@@ -5,12 +5,11 @@ namespace UnityEngine.UI;
 
 public class Image : MaskableGraphic
 {
-    public enum Type { Simple, Sliced, Tiled, Filled }
+    public enum Type { Sliced = 1 }
 
     public Sprite sprite { get; set; }
     public Type type { get; set; }
     public bool preserveAspect { get; set; }
     public bool fillCenter { get; set; } = true;
-    public float fillAmount { get; set; } = 1;
     public float pixelsPerUnitMultiplier { get; set; } = 1;
 }

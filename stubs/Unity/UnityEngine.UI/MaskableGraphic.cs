@@ -3,5 +3,4 @@ namespace UnityEngine.UI;
 
 public class MaskableGraphic : Graphic
 {
-    public bool maskable { get; set; } = true;
 }

@@ -5,7 +5,7 @@ namespace UnityEngine.UI;
 
 public class ScrollRect : MonoBehaviour
 {
-    public enum MovementType { Unrestricted, Elastic, Clamped }
+    public enum MovementType { Elastic = 1, Clamped }
 
     public RectTransform viewport { get; set; }
     public RectTransform content { get; set; }

@@ -3,7 +3,7 @@ namespace UnityEngine.UI;
 
 public class Selectable : MonoBehaviour
 {
-    public enum Transition { None, ColorTint, SpriteSwap, Animation }
+    public enum Transition { None, ColorTint }
 
     public bool interactable { get; set; } = true;
     public Transition transition { get; set; } = Transition.ColorTint;

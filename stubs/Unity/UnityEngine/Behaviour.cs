@@ -7,5 +7,4 @@ public class Behaviour : Component
     public Behaviour(IntPtr pointer) : base(pointer) { }
 
     public bool enabled { get; set; } = true;
-    public bool isActiveAndEnabled => enabled && gameObject.activeInHierarchy;
 }

@@ -3,5 +3,4 @@ namespace UnityEngine;
 
 public sealed class Camera : Behaviour
 {
-    public static Camera? main => FindObjectOfType<Camera>();
 }

@@ -12,7 +12,6 @@ public struct Color : IEquatable<Color>
 
     public static Color clear => new(0, 0, 0, 0);
     public static Color white => new(1, 1, 1, 1);
-    public static Color black => new(0, 0, 0, 1);
 
     public static Color Lerp(Color x, Color y, float t)
     {
@@ -42,8 +41,6 @@ public struct Color : IEquatable<Color>
     }
 
     public static implicit operator Color(Color32 c) => new(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
-    public static bool operator ==(Color x, Color y) => x.Equals(y);
-    public static bool operator !=(Color x, Color y) => !x.Equals(y);
     public bool Equals(Color other) => r == other.r && g == other.g && b == other.b && a == other.a;
     public override bool Equals(object? other) => other is Color c && Equals(c);
     public override int GetHashCode() => HashCode.Combine(r, g, b, a);

@@ -1,4 +1,4 @@
 // Stand-in for UnityEngine.CursorLockMode.
 namespace UnityEngine;
 
-public enum CursorLockMode { None, Locked, Confined }
+public enum CursorLockMode { None, Locked }

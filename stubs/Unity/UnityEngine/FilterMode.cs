@@ -1,4 +1,4 @@
 // Stand-in for UnityEngine.FilterMode.
 namespace UnityEngine;
 
-public enum FilterMode { Point, Bilinear, Trilinear }
+public enum FilterMode { Bilinear = 1 }

@@ -7,8 +7,6 @@ public sealed class GameObject : Object
     private readonly List<Component> _components = [];
     private bool _active = true;
 
-    public GameObject() : this("New Game Object") { }
-
     public GameObject(string name)
     {
         this.name = name;

@@ -1,4 +1,4 @@
 // Stand-in for UnityEngine.HorizontalWrapMode.
 namespace UnityEngine;
 
-public enum HorizontalWrapMode { Wrap, Overflow }
+public enum HorizontalWrapMode { Wrap }

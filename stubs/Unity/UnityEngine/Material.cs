@@ -26,14 +26,10 @@ public sealed class Material : Object
     }
 
     public Shader shader { get; set; }
-    public string[] shaderKeywords => _keywords.ToArray();
 
     public bool HasProperty(string name) => shader.Properties.Contains(name);
     public float GetFloat(string name) => _floats.GetValueOrDefault(name);
     public void SetFloat(string name, float value) { if (HasProperty(name)) _floats[name] = value; }
-    public Color GetColor(string name) => _colors.GetValueOrDefault(name);
     public void SetColor(string name, Color value) { if (HasProperty(name)) _colors[name] = value; }
     public void EnableKeyword(string keyword) => _keywords.Add(keyword);
-    public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
-    public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
 }

@@ -11,8 +11,6 @@ public struct Rect
     public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
 
     public Vector2 size => new(width, height);
-    public Vector2 min => new(xMin, yMin);
-    public Vector2 max => new(xMax, yMax);
     public Vector2 center => new(x + width / 2, y + height / 2);
     public float xMin => Math.Min(x, x + width);
     public float xMax => Math.Max(x, x + width);
@@ -21,6 +19,5 @@ public struct Rect
 
     /// <summary>The minimum edges are inside, the maximum edges outside.</summary>
     public bool Contains(Vector2 point) => point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
-    public bool Contains(Vector3 point) => Contains((Vector2)point);
     public override string ToString() => $"(x:{x:F2}, y:{y:F2}, width:{width:F2}, height:{height:F2})";
 }

@@ -66,16 +66,6 @@ public sealed class RectTransform : Transform
         set => base.localScale = value;
     }
 
-    /// <summary>Corners in world space, clockwise from bottom left.</summary>
-    public void GetWorldCorners(Vector3[] corners)
-    {
-        var r = rect;
-        corners[0] = TransformPoint(new Vector3(r.xMin, r.yMin));
-        corners[1] = TransformPoint(new Vector3(r.xMin, r.yMax));
-        corners[2] = TransformPoint(new Vector3(r.xMax, r.yMax));
-        corners[3] = TransformPoint(new Vector3(r.xMax, r.yMin));
-    }
-
     internal override void Adopt(Transform old)
     {
         base.Adopt(old);

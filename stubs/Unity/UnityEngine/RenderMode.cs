@@ -1,4 +1,4 @@
 // Stand-in for UnityEngine.RenderMode.
 namespace UnityEngine;
 
-public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+public enum RenderMode { ScreenSpaceOverlay, WorldSpace = 2 }

@@ -1,4 +1,4 @@
 // Stand-in for UnityEngine.TextAnchor: where text sits inside its rectangle.
 namespace UnityEngine;
 
-public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+public enum TextAnchor { MiddleLeft = 3, MiddleCenter, MiddleRight }

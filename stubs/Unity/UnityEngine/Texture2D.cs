@@ -11,11 +11,9 @@ public sealed class Texture2D : Texture
     {
         this.width = width;
         this.height = height;
-        format = textureFormat;
         _pixels = new Color32[width * height];
     }
 
-    public TextureFormat format { get; }
     public bool isReadable { get; private set; } = true;
 
     public void SetPixels32(Color32[] colors)
@@ -24,9 +22,6 @@ public sealed class Texture2D : Texture
         if (colors.Length != _pixels.Length) throw new ArgumentException("Array size must match the texture size");
         _pixels = (Color32[])colors.Clone();
     }
-
-    public Color32[] GetPixels32() => isReadable ? (Color32[])_pixels.Clone() : throw new InvalidOperationException($"Texture '{name}' is not readable");
-    public Color GetPixel(int x, int y) => isReadable ? _pixels[y * width + x] : throw new InvalidOperationException($"Texture '{name}' is not readable");
 
     public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
     {

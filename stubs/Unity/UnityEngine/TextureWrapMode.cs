@@ -1,4 +1,4 @@
 // Stand-in for UnityEngine.TextureWrapMode.
 namespace UnityEngine;
 
-public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+public enum TextureWrapMode { Clamp = 1 }

@@ -15,7 +15,6 @@ public class Transform : Component, IEnumerable
 
     internal List<Transform> Children => _children;
     public Transform parent { get => _parent; set => SetParent(value, true); }
-    public int childCount => _children.Count;
     public Transform GetChild(int index) => _children[index];
     public IEnumerator GetEnumerator() => _children.ToList().GetEnumerator();
 
@@ -38,8 +37,6 @@ public class Transform : Component, IEnumerable
         return new(scale.x == 0 ? 0 : offset.x / scale.x, scale.y == 0 ? 0 : offset.y / scale.y, scale.z == 0 ? 0 : offset.z / scale.z);
     }
 
-    public void SetParent(Transform? parent) => SetParent(parent, true);
-
     public void SetParent(Transform? parent, bool worldPositionStays)
     {
         var world = position;
@@ -54,9 +51,7 @@ public class Transform : Component, IEnumerable
         localScale = new(scale.x == 0 ? 0 : worldScale.x / scale.x, scale.y == 0 ? 0 : worldScale.y / scale.y, scale.z == 0 ? 0 : worldScale.z / scale.z);
     }
 
-    public int GetSiblingIndex() => _parent?._children.IndexOf(this) ?? 0;
     public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-    public void SetAsFirstSibling() => SetSiblingIndex(0);
 
     public void SetSiblingIndex(int index)
     {

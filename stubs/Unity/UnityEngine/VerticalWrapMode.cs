@@ -1,4 +1,4 @@
 // Stand-in for UnityEngine.VerticalWrapMode.
 namespace UnityEngine;
 
-public enum VerticalWrapMode { Truncate, Overflow }
+public enum VerticalWrapMode { Truncate }

@@ -9,5 +9,4 @@ public abstract class AcceptableValueBase
 
     /// <summary>Returns the value when it is acceptable, else the nearest acceptable value.</summary>
     public abstract object Clamp(object value);
-    public abstract bool IsValid(object value);
 }

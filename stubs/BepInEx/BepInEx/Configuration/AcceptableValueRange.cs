@@ -15,6 +15,4 @@ public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
 
     public override object Clamp(object value) =>
         MinValue.CompareTo(value) > 0 ? MinValue : MaxValue.CompareTo(value) < 0 ? MaxValue : value;
-
-    public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
 }

@@ -17,8 +17,6 @@ public unsafe struct FixedString128Bytes
         fixed (byte* target = _bytes) utf8LengthInBytes = FixedStringUtf8.Write(text, target, Capacity, nameof(FixedString128Bytes));
     }
 
-    public int Length => utf8LengthInBytes;
-
     public override string ToString()
     {
         fixed (byte* source = _bytes) return FixedStringUtf8.Read(source, utf8LengthInBytes, Capacity);

@@ -7,7 +7,6 @@ public struct NativeArray<T> : IDisposable, IEnumerable<T> where T : struct
 
     public NativeArray(T[] items, Allocator allocator) => _items = items;
 
-    public bool IsCreated => _items is not null;
     public int Length => Items.Length;
 
     public T this[int index]

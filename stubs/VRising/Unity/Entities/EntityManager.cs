@@ -36,13 +36,6 @@ public unsafe struct EntityManager
         return added;
     }
 
-    public bool RemoveComponent<T>(Entity entity)
-    {
-        var had = HasComponent<T>(entity);
-        Store.Remove(entity, TypeManager.GetTypeIndex<T>());
-        return had;
-    }
-
     public T GetComponentData<T>(Entity entity) where T : struct => Unsafe.Read<T>((void*)Store.Get(entity, TypeManager.GetTypeIndex<T>()));
     public void SetComponentData<T>(Entity entity, T data) where T : struct => Unsafe.Write((void*)Store.Get(entity, TypeManager.GetTypeIndex<T>()), data);
 
