@@ -37,11 +37,6 @@ internal sealed unsafe class EntityStore : IDisposable
         Components(entity).TryGetValue(typeIndex, out var pointer) ? pointer
             : throw new ArgumentException($"{entity} has no {TypeManager.GetType(typeIndex).Name}.");
 
-    public void Remove(Entity entity, int typeIndex)
-    {
-        if (Components(entity).Remove(typeIndex, out var pointer)) NativeMemory.Free((void*)pointer);
-    }
-
     public void Destroy(Entity entity)
     {
         foreach (var pointer in Components(entity).Values) NativeMemory.Free((void*)pointer);
