@@ -49,9 +49,12 @@ public class Object
         foreach (var component in map.Values.OfType<Component>())
             for (var type = component.GetType(); type != typeof(Object); type = type.BaseType!)
                 foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    if (field.GetValue(component) is Object value && map.TryGetValue(value, out var mapped)) field.SetValue(component, mapped);
+                {
+                    var held = field.GetValue(component);
+                    if (held is Object value && map.TryGetValue(value, out var mapped)) field.SetValue(component, mapped);
                     // Each copy holds its own lists, as each of Unity's copies gets its own serialized lists.
-                    else if (field.GetValue(component) is System.Collections.IList list && list.GetType().IsGenericType && list.GetType().GetGenericTypeDefinition() == typeof(List<>)) field.SetValue(component, Activator.CreateInstance(list.GetType(), list));
+                    else if (held?.GetType() is { IsGenericType: true } list && list.GetGenericTypeDefinition() == typeof(List<>)) field.SetValue(component, Activator.CreateInstance(list, held));
+                }
         return original is GameObject ? (T)(Object)root : (T)map[original];
     }
 
