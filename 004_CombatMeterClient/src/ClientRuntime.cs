@@ -164,7 +164,7 @@ internal sealed class ClientRuntime : IDisposable
             "Display", "OffsetY", -944f,
             description: "Vertical offset from the upper right HUD corner.");
         var layoutVersion = plugin.Config.Bind(
-            "Display", "LayoutVersion", 1,
+            "Display", "LayoutVersion", 0,
             description: "Internal layout migration version.");
 
         // One-time layout migration: only the old default position (-24, -240) is moved to the new

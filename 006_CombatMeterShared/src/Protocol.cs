@@ -107,8 +107,9 @@ public sealed class WireInbox {
   // Completed keys are remembered so replayed frames of a finished message return null; only the
   // newest 128 are kept, in arrival order.
   _pending.Remove(key); _completed.Add(key); _order.Enqueue(key); while(_order.Count>128) _completed.Remove(_order.Dequeue());
-  // Only decoding and parse failures become null; any other exception still reaches the caller.
-  try { return WireCodec.Decode(kind,string.Concat(transfer.Chunks),serverbound?4096:WireCodec.MaxJsonBytes); } catch(Exception error) when(error is InvalidDataException or FormatException or JsonException or IOException) { return null; }
+  // Only decoding and parse failures become null (Brotli reports corrupt data as an
+  // InvalidOperationException); any other exception still reaches the caller.
+  try { return WireCodec.Decode(kind,string.Concat(transfer.Chunks),serverbound?4096:WireCodec.MaxJsonBytes); } catch(Exception error) when(error is InvalidDataException or FormatException or JsonException or IOException or InvalidOperationException) { return null; }
  }
  private sealed record Transfer(char Kind,string?[] Chunks,double Started);
 }

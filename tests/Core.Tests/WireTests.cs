@@ -31,6 +31,7 @@ public class WireTests
         Assert.Equal(Channel, channel);
         Assert.Null(inbox.Receive(frame, null, true, 1, out _));
         Assert.Null(inbox.Receive(frame.Replace("|1|R|", "|5|R|")[..^4] + "!!!!", null, true, 0, out _));
+        Assert.Null(inbox.Receive(frame.Replace("|1|R|", "|6|R|")[..^8] + "////////", null, true, 0, out _));
         var big = WireCodec.Encode(Channel, 3, new SourceRequestPacket { EncounterId = new string('z', 5000) }).Single();
         Assert.Null(inbox.Receive(big, null, true, 0, out _));
     }
