@@ -80,7 +80,7 @@ internal sealed class NativeTransport : IDisposable
         if (!sender.IsConnected) return;
         // Only protocol 4 is accepted; a rejected client still gets the policy reply explaining
         // why.
-        bool accepted = packet.ProtocolVersion == 4;
+        bool accepted = packet.ProtocolVersion == Protocol.Version;
         SendPacket(sender, _runtime.Policy(accepted, accepted ? "" : "CombatMeter protocol version does not match the server"));
         if (!accepted) { _subscribers.Remove(sender.PlatformId); return; }
         _subscribers.Add(sender.PlatformId);
@@ -90,7 +90,7 @@ internal sealed class NativeTransport : IDisposable
 
     private void History(ProjectM.Network.User sender, HistoryRequestPacket packet)
     {
-        if (!_subscribers.Contains(sender.PlatformId) || packet.ProtocolVersion != 4 || packet.ServerSessionId != _runtime.Tracker.SessionId) return;
+        if (!_subscribers.Contains(sender.PlatformId) || packet.ProtocolVersion != Protocol.Version || packet.ServerSessionId != _runtime.Tracker.SessionId) return;
         double now = _runtime.Now;
         if (_historyRequested.TryGetValue(sender.PlatformId, out var at) && now - at < 1) return;
         _historyRequested[sender.PlatformId] = now;
@@ -100,7 +100,7 @@ internal sealed class NativeTransport : IDisposable
     private void Details(ProjectM.Network.User sender, SourceRequestPacket packet)
     {
         if (!sender.IsConnected) return;
-        if (!_subscribers.Contains(sender.PlatformId) || packet.ProtocolVersion != 4 || packet.ServerSessionId != _runtime.Tracker.SessionId) return;
+        if (!_subscribers.Contains(sender.PlatformId) || packet.ProtocolVersion != Protocol.Version || packet.ServerSessionId != _runtime.Tracker.SessionId) return;
         double now = _runtime.Now;
         // Detail requests are limited to about two per second per user, history requests to one
         // per second.
