@@ -101,10 +101,10 @@ internal sealed class NativeHud : IDisposable
         _runtime = runtime;
         // Borrows the font from the first HUD text that has one. Construction fails until the game
         // HUD has loaded any text.
-        var space = canvas.HUDParent.GetComponentsInChildren<TextMeshProUGUI>(true).FirstOrDefault(x => x.font != null)
+        var fontSource = canvas.HUDParent.GetComponentsInChildren<TextMeshProUGUI>(true).FirstOrDefault(x => x.font != null)
             ?? throw new InvalidOperationException("Native HUD font is not available yet");
-        _font = space.font;
-        _fontMaterial = OutlinedFont(space.fontSharedMaterial);
+        _font = fontSource.font;
+        _fontMaterial = OutlinedFont(fontSource.fontSharedMaterial);
         runtime.LogStyle($"Text outline: {_fontMaterial.shader.name}; supported={_fontMaterial.HasProperty("_OutlineWidth")}");
         if (canvas.TooltipsParent.GetComponentInChildren<ProjectM.UI.FakeTooltip>(true) is { } template)
         {
@@ -256,12 +256,11 @@ internal sealed class NativeHud : IDisposable
         for (var column = 0; column < modes.Length; column++)
         {
             var mode = modes[column];
-            var capture = mode;
             // One toggle per EncounterKind value at a 148 px column pitch, so the row widens as
             // kinds are added.
             var (button, label) = Button(_review.transform, "", WindowInset + column * 148, 582, 140, 32, () =>
             {
-                _runtime.Modes[capture].Value = !_runtime.Modes[capture].Value;
+                _runtime.Modes[mode].Value = !_runtime.Modes[mode].Value;
                 Refresh();
             });
             _modeButtons.Add((button, label, mode));
@@ -977,23 +976,23 @@ internal sealed class NativeHud : IDisposable
         {
             // Scrollbar presses are checked before buttons and return early. This keeps a thumb
             // drag from also pressing a control underneath.
-            var thumb = _scrolls.LastOrDefault(x => x.Track != null &&
+            var view = _scrolls.LastOrDefault(x => x.Track != null &&
                 x.Track.gameObject.activeInHierarchy && InActiveLayer(x.Track) &&
                 PointerVisible(x.Track));
-            if (thumb?.Track != null && thumb.Thumb != null)
+            if (view?.Track != null && view.Thumb != null)
             {
                 _pressedButton = null;
                 _pressedActor = null;
-                _draggedScroll = thumb;
-                var geometry = Geometry(thumb);
-                var pointer = TrackPointer(thumb.Track);
+                _draggedScroll = view;
+                var geometry = Geometry(view);
+                var pointer = TrackPointer(view.Track);
                 // Grabbing the thumb keeps the pointer's offset within it, so the thumb does not
                 // jump under the cursor. Clicking the bare track centres the thumb on the pointer
                 // instead.
-                _scrollGrab = ContainsPointer(thumb.Thumb) ? pointer - geometry.ThumbTop : geometry.ThumbHeight / 2;
-                var position = thumb.Content.anchoredPosition;
+                _scrollGrab = ContainsPointer(view.Thumb) ? pointer - geometry.ThumbTop : geometry.ThumbHeight / 2;
+                var position = view.Content.anchoredPosition;
                 position.y = geometry.OffsetAt(pointer, _scrollGrab);
-                thumb.Content.anchoredPosition = position;
+                view.Content.anchoredPosition = position;
                 RefreshScrollbars();
                 return;
             }
