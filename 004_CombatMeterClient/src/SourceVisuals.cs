@@ -40,8 +40,8 @@ internal sealed class SourceVisuals
         }
         // Keeps the prefix up to and including the last " · " so a resolved name replaces only the
         // final segment.
-        var lastSeparator = baseName.Contains(" · ") ? baseName[..(baseName.LastIndexOf(" · ", StringComparison.Ordinal) + 3)] : "";
-        var resolvedName = data.Name is { Length: > 0 } ? lastSeparator + data.Name : baseName;
+        var prefix = baseName.Contains(" · ") ? baseName[..(baseName.LastIndexOf(" · ", StringComparison.Ordinal) + 3)] : "";
+        var resolvedName = data.Name is { Length: > 0 } ? prefix + data.Name : baseName;
         if (DamagePresentation.IsTargetGroup(source)) resolvedName = DamagePresentation.TargetName(resolvedName);
         return (resolvedName, data.Icon, fallback);
     }
