@@ -106,7 +106,7 @@ sealed class ServerRuntime : IDisposable {
             // End events are polled every frame because they only exist briefly. Contest, boss,
             // tracker and transport work runs at most every 0.25 s of server time.
             if (now < _nextPush) return;
-            _nextPush = now + .25; PollContests(now); PollBosses(now); Tracker.Tick(now); Transport.Flush(now);
+            _nextPush = now + Protocol.SnapshotInterval; PollContests(now); PollBosses(now); Tracker.Tick(now); Transport.Flush(now);
             if (now >= _nextPrune) {
                 // Pruning runs every 10 s. Ownership and creature origins not seen for 120 s are
                 // dropped, and boss-owner links go once their boss entity no longer exists.
