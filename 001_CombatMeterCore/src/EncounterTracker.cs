@@ -151,7 +151,7 @@ public sealed class EncounterTracker
         // End never falls before the last hit, even if End is called with an earlier time.
         _active.Remove(fight.Id); fight.Status = status; fight.End = Math.Max(now, fight.Last);
         var snapshot = Snapshot(fight, Math.Max(now, fight.Last)); _history.AddFirst(snapshot);
-        while (_history.Count > 20) _history.RemoveLast();
+        while (_history.Count > Protocol.HistoryLimit) _history.RemoveLast();
         var audience = Audience(fight);
         foreach (var id in audience)
         {
@@ -159,7 +159,7 @@ public sealed class EncounterTracker
             // The live Fight is kept beside the snapshot so Details can still answer for ended
             // fights from its source breakdown.
             entries.AddFirst(new HistoryEntry(snapshot, fight));
-            while (entries.Count > 20) entries.RemoveLast();
+            while (entries.Count > Protocol.HistoryLimit) entries.RemoveLast();
         }
         Finished?.Invoke(snapshot); FinishedForAudience?.Invoke(snapshot, audience);
     }
@@ -172,7 +172,7 @@ public sealed class EncounterTracker
         var result = new SourceResponsePacket { ServerSessionId = SessionId, EncounterId = request.EncounterId, ActorKind = request.ActorKind, PlayerId = request.PlayerId, CreatureId = request.CreatureId, RequestId = request.RequestId, Reason = "Source details unavailable" };
         // Any mismatch answers with Available false and the default reason, never with an
         // exception; a session id from before a restart never matches.
-        if (request.ProtocolVersion != 4 || request.ServerSessionId != SessionId || string.IsNullOrEmpty(request.EncounterId) || request.EncounterId.Length > 64
+        if (request.ProtocolVersion != Protocol.Version || request.ServerSessionId != SessionId || string.IsNullOrEmpty(request.EncounterId) || request.EncounterId.Length > 64
             || request.RequestId <= 0 || !double.IsFinite(now) || !Enum.IsDefined(request.ActorKind)) return result;
         Fight? fight = null;
         // Active fights need current membership or observer status; ended fights are found only in

@@ -16,7 +16,7 @@ public sealed class MeterState
  {
   // Any rejected policy drops all fight state and the session, so nothing from an older session
   // survives a failed handshake.
-  if(packet.ProtocolVersion!=4||!packet.Accepted||string.IsNullOrEmpty(packet.ServerSessionId)){Disconnect();StatusMessage=packet.Reason.Length>0?packet.Reason:"Incompatible server tracking protocol";return false;}
+  if(packet.ProtocolVersion!=Protocol.Version||!packet.Accepted||string.IsNullOrEmpty(packet.ServerSessionId)){Disconnect();StatusMessage=packet.Reason.Length>0?packet.Reason:"Incompatible server tracking protocol";return false;}
   // A new session id means earlier encounters and sequence numbers no longer apply.
   if(packet.ServerSessionId!=SessionId){Disconnect();SessionId=packet.ServerSessionId;}
   Policy=packet;StatusMessage="Connected";return true;
@@ -25,13 +25,13 @@ public sealed class MeterState
  {
   // Rejects the whole packet on one bad field: non-finite or negative amounts, undefined enum
   // values, nulls, duplicate player or creature ids, or over 256 players or 2048 creatures.
-  var e=packet.Encounter;if(Policy is null||packet.ProtocolVersion!=4||packet.ServerSessionId!=SessionId||e is null||string.IsNullOrEmpty(e.Id)||e.Players is null||e.Players.Length>256||e.Creatures is null||e.Creatures.Length>2048||e.Creatures.Any(c=>c is null||string.IsNullOrEmpty(c.EntityId)||string.IsNullOrWhiteSpace(c.Name)||!Enum.IsDefined(typeof(CreatureKind),c.Kind)||!double.IsFinite(c.Damage)||c.Damage<0)||e.Creatures.Select(c=>c.EntityId).Distinct().Count()!=e.Creatures.Length||!Enum.IsDefined(typeof(EncounterKind),e.Kind)||!Enum.IsDefined(typeof(EncounterStatus),e.Status)||!double.IsFinite(e.StartedAt)||!double.IsFinite(e.EndedAt)||!double.IsFinite(e.UnknownDamage)||e.UnknownDamage<0||!double.IsFinite(e.UnknownBossDamage)||e.UnknownBossDamage<0||!double.IsFinite(e.DurationSeconds)||e.DurationSeconds<0||e.Players.Any(p=>p is null||!double.IsFinite(p.Damage)||p.Damage<0||!double.IsFinite(p.BossDamage)||p.BossDamage<0||!double.IsFinite(p.SummonDamage)||p.SummonDamage<0)||e.Players.Select(p=>p.PlayerId).Distinct().Count()!=e.Players.Length)return false;
+  var e=packet.Encounter;if(Policy is null||packet.ProtocolVersion!=Protocol.Version||packet.ServerSessionId!=SessionId||e is null||string.IsNullOrEmpty(e.Id)||e.Players is null||e.Players.Length>256||e.Creatures is null||e.Creatures.Length>2048||e.Creatures.Any(c=>c is null||string.IsNullOrEmpty(c.EntityId)||string.IsNullOrWhiteSpace(c.Name)||!Enum.IsDefined(typeof(CreatureKind),c.Kind)||!double.IsFinite(c.Damage)||c.Damage<0)||e.Creatures.Select(c=>c.EntityId).Distinct().Count()!=e.Creatures.Length||!Enum.IsDefined(typeof(EncounterKind),e.Kind)||!Enum.IsDefined(typeof(EncounterStatus),e.Status)||!double.IsFinite(e.StartedAt)||!double.IsFinite(e.EndedAt)||!double.IsFinite(e.UnknownDamage)||e.UnknownDamage<0||!double.IsFinite(e.UnknownBossDamage)||e.UnknownBossDamage<0||!double.IsFinite(e.DurationSeconds)||e.DurationSeconds<0||e.Players.Any(p=>p is null||!double.IsFinite(p.Damage)||p.Damage<0||!double.IsFinite(p.BossDamage)||p.BossDamage<0||!double.IsFinite(p.SummonDamage)||p.SummonDamage<0)||e.Players.Select(p=>p.PlayerId).Distinct().Count()!=e.Players.Length)return false;
   // Sequence must strictly increase per encounter id; duplicates and stale updates are dropped.
   if(_sequences.TryGetValue(e.Id,out var last)&&e.Sequence<=last)return false;_sequences[e.Id]=e.Sequence;
   // A finished fight replaces any older copy in history and goes to the front; merged ones are
   // only removed. History keeps 20. Above 4096 tracked sequences, up to 2048 ids not active or in
   // history are forgotten, so a late update for one could be accepted again.
-  if(e.Status==EncounterStatus.Active)_active[e.Id]=e;else{_active.Remove(e.Id);for(var n=_history.First;n is not null;){var next=n.Next;if(n.Value.Id==e.Id)_history.Remove(n);n=next;}if(e.Status!=EncounterStatus.Merged)_history.AddFirst(e);while(_history.Count>20)_history.RemoveLast();if(_sequences.Count>4096){var keep=_active.Keys.Concat(_history.Select(x=>x.Id)).ToHashSet();foreach(var key in _sequences.Keys.Where(x=>!keep.Contains(x)).Take(2048).ToArray())_sequences.Remove(key);}}
+  if(e.Status==EncounterStatus.Active)_active[e.Id]=e;else{_active.Remove(e.Id);for(var n=_history.First;n is not null;){var next=n.Next;if(n.Value.Id==e.Id)_history.Remove(n);n=next;}if(e.Status!=EncounterStatus.Merged)_history.AddFirst(e);while(_history.Count>Protocol.HistoryLimit)_history.RemoveLast();if(_sequences.Count>4096){var keep=_active.Keys.Concat(_history.Select(x=>x.Id)).ToHashSet();foreach(var key in _sequences.Keys.Where(x=>!keep.Contains(x)).Take(2048).ToArray())_sequences.Remove(key);}}
   return true;
  }
  public void Disconnect(){_active.Clear();_history.Clear();_sequences.Clear();SessionId="";Policy=null;StatusMessage="Waiting for server tracking";}

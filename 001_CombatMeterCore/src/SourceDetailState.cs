@@ -31,7 +31,7 @@ public sealed class SourceDetailState
         // A response is taken only for the current session and selection, from a request sent
         // since this selection began, and newer than the last one accepted; late replies to older
         // requests are dropped.
-        if(selection==null||packet.ProtocolVersion!=4||packet.ServerSessionId!=_session||selection!=new DetailSelection(packet.EncounterId,packet.ActorKind,packet.PlayerId,packet.CreatureId)||packet.RequestId<_firstRequest||packet.RequestId>_lastSent||packet.RequestId<=_lastAccepted)return false;
+        if(selection==null||packet.ProtocolVersion!=Protocol.Version||packet.ServerSessionId!=_session||selection!=new DetailSelection(packet.EncounterId,packet.ActorKind,packet.PlayerId,packet.CreatureId)||packet.RequestId<_firstRequest||packet.RequestId>_lastSent||packet.RequestId<=_lastAccepted)return false;
         if(packet.Available){
             // A valid packet has at most 130 rows (128 named plus Unknown and Other), unique ids,
             // non-negative finite values, and row sums that match the totals.
