@@ -17,7 +17,7 @@ public sealed class SourceAccumulator
         if(anonymous)source=source.Kind==DamageSourceKind.Unknown?DamageSource.Unknown:DamageSource.Other;
         // Once 128 named sources exist, any new named source is pooled into the shared Other
         // bucket; ids already tracked keep accumulating.
-        if(!_totals.ContainsKey(source.Id)&&!anonymous&&_named>=128)source=DamageSource.Other;
+        if(!_totals.ContainsKey(source.Id)&&!anonymous&&_named>=Protocol.SourceLimit)source=DamageSource.Other;
         if(!_totals.TryGetValue(source.Id,out var row)){row=new SourceTotals{Id=source.Id,Name=source.Name,Kind=source.Kind,PrefabHash=source.PrefabHash};_totals.Add(source.Id,row);if(source.Kind is not DamageSourceKind.Unknown and not DamageSourceKind.Other)_named++;}
         row.Damage+=damage;row.BossDamage+=boss;row.SummonDamage+=summon;
     }

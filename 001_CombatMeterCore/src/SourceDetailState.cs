@@ -23,7 +23,7 @@ public sealed class SourceDetailState
         if(now-_waitingSince>=5&&current==null)Message="Source details unavailable";
         // Requests go out at most every half second; the message flips to unavailable after 5
         // seconds with nothing cached.
-        if(now<_next)return null;_next=now+.5;
+        if(now<_next)return null;_next=now+Protocol.DetailInterval;
         return new SourceRequestPacket{ServerSessionId=_session,EncounterId=selection.EncounterId,ActorKind=selection.Kind,PlayerId=selection.PlayerId,CreatureId=selection.CreatureId,RequestId=_lastSent=++_serial};
     }
     public bool Apply(SourceResponsePacket packet){
