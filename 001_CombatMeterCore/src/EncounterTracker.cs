@@ -134,7 +134,7 @@ public sealed class EncounterTracker
         snapshot.MergedInto = target.Id;
         // The audience is taken from the merged fight's own players and observers; it gets no
         // history entry, only the event.
-        Finished?.Invoke(snapshot); FinishedForAudience?.Invoke(snapshot, (ulong[])[.. Audience(source)]);
+        Finished?.Invoke(snapshot); FinishedForAudience?.Invoke(snapshot, Audience(source));
     }
     public void End(EncounterKind kind, string key, double now, EncounterStatus status = EncounterStatus.Completed)
     { if (status is EncounterStatus.Active or EncounterStatus.Merged) throw new ArgumentOutOfRangeException(nameof(status)); var fight = _active.Values.FirstOrDefault(x => x.Kind == kind && x.Key == key); if (fight is not null) Complete(fight, now, status); }
