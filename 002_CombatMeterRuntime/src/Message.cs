@@ -89,15 +89,15 @@ public static class MessageBridge
     public static void SendClient(World world, Entity user, string frame)
     {
         var manager = world.EntityManager;
-        var event_ = manager.CreateEntity(ComponentType.ReadWrite<ChatMessageEvent>(), ComponentType.ReadWrite<SendNetworkEventTag>(), ComponentType.ReadWrite<NetworkEventType>());
-        manager.SetComponentData(event_, new ChatMessageEvent
+        var chatEvent = manager.CreateEntity(ComponentType.ReadWrite<ChatMessageEvent>(), ComponentType.ReadWrite<SendNetworkEventTag>(), ComponentType.ReadWrite<NetworkEventType>());
+        manager.SetComponentData(chatEvent, new ChatMessageEvent
         {
             MessageType = ChatMessageType.System,
             ReceiverEntity = manager.GetComponentData<NetworkId>(user),
             MessageText = new FixedString512Bytes(frame)
         });
         // This is a chat event, not an incoming admin/debug command; never use the command event id here.
-        manager.SetComponentData(event_, new NetworkEventType { EventId = NetworkEvents.EventId_ChatMessageEvent });
+        manager.SetComponentData(chatEvent, new NetworkEventType { EventId = NetworkEvents.EventId_ChatMessageEvent });
     }
 
     public static void SendServer(EntityManager manager, User user, string frame)
