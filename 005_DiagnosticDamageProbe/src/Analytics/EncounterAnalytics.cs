@@ -7,7 +7,6 @@ using DiagnosticDamageProbe.Snapshot;
 using DiagnosticDamageProbe.Statistics;
 using DiagnosticDamageProbe.Transport;
 using BepInEx.Configuration;
-using Jotunn.Utils;
 
 namespace DiagnosticDamageProbe.Analytics
 {
