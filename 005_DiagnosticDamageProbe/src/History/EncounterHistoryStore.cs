@@ -43,15 +43,15 @@ internal sealed class EncounterHistoryStore : IDisposable
     /// </summary>
     internal static string WorldKey(long uid) => "world-" + unchecked((ulong)uid).ToString("x16", CultureInfo.InvariantCulture);
 
-    internal EncounterHistoryStore(string root, string world, int maxEncounters = 100, int maxDays = 30, Action<string>? log = null, Action? beforeReplace = null)
+    internal EncounterHistoryStore(string root, string world, int maxEncounters = HistoryLimits.DefaultEncounters, int maxDays = HistoryLimits.DefaultDays, Action<string>? log = null, Action? beforeReplace = null)
     {
         _state = new HistoryState(world); _state.Validate();
         _log = log;
         _beforeReplace = beforeReplace;
         // Limits are clamped. A request of 5 encounters becomes 10 and 1000 becomes 500. Days are
         // kept between 7 and 365.
-        _maxEncounters = Math.Max(10, Math.Min(500, maxEncounters));
-        _maxDays = Math.Max(7, Math.Min(365, maxDays));
+        _maxEncounters = Math.Max(HistoryLimits.MinEncounters, Math.Min(HistoryLimits.MaxEncounters, maxEncounters));
+        _maxDays = Math.Max(HistoryLimits.MinDays, Math.Min(HistoryLimits.MaxDays, maxDays));
         string directory = Path.GetFullPath(Path.Combine(root, world)); Directory.CreateDirectory(directory);
         FilePath = Path.Combine(directory, "state.json");
         // The lock file is held with no sharing for the store's lifetime, so a second store on the
@@ -261,7 +261,7 @@ internal sealed class EncounterHistoryStore : IDisposable
     private void Log(string marker, string identity = "", string day = "", string extra = "")
     {
         // Logging must never break a store operation, so all failures here are ignored.
-        try { _log?.Invoke(marker + " WorldIdentity=" + _state.World + " EncounterIdentity=" + identity + " DayKey=" + day + " EncounterCount=" + Count.ToString() + " DailySummaryCount=" + _state.Days.Count.ToString() + " DayEncounterCount=" + (GetDailySummary(day)?.EncounterCount ?? 0L).ToString() + " SchemaVersion=" + 1.ToString() + " " + extra); }
+        try { _log?.Invoke(marker + " WorldIdentity=" + _state.World + " EncounterIdentity=" + identity + " DayKey=" + day + " EncounterCount=" + Count.ToString() + " DailySummaryCount=" + _state.Days.Count.ToString() + " DayEncounterCount=" + (GetDailySummary(day)?.EncounterCount ?? 0L).ToString() + " SchemaVersion=" + HistoryLimits.SchemaVersion.ToString() + " " + extra); }
         catch { }
     }
 

@@ -65,7 +65,7 @@ namespace DiagnosticDamageProbe.History
         {
             // The 1e18 cap stops a single stored number from reaching magnitudes that make later
             // sums or averages meaningless.
-            if (!CombatSnapshotBuilder.FiniteNonnegative(value) || value > 1e18)
+            if (!CombatSnapshotBuilder.FiniteNonnegative(value) || value > HistoryLimits.MaxNumeric)
             {
                 throw new InvalidDataException("HistoryNumber");
             }
@@ -73,7 +73,7 @@ namespace DiagnosticDamageProbe.History
 
         internal static void Counter(long value)
         {
-            if (value < 0 || value > 1000000000000L)
+            if (value < 0 || value > HistoryLimits.MaxCounter)
             {
                 throw new InvalidDataException("HistoryCounter");
             }
@@ -157,8 +157,8 @@ namespace DiagnosticDamageProbe.History
             Counter(day.EncounterCount);
             Number(day.TotalCombatDuration);
             if (day.EncounterCount == 0 ||
-                day.Players.Count == 0 || day.Players.Count > 256 ||
-                day.Enemies.Count > 1024)
+                day.Players.Count == 0 || day.Players.Count > HistoryLimits.MaxDailyPlayers ||
+                day.Enemies.Count > HistoryLimits.MaxDailyEnemies)
             {
                 throw new InvalidDataException("DailyCount");
             }
@@ -187,7 +187,7 @@ namespace DiagnosticDamageProbe.History
                 if (player.EncountersParticipated == 0 ||
                     player.EncountersParticipated > day.EncounterCount ||
                     player.DamageByType.Count != 9 ||
-                    player.KillsByEnemyType.Count > 1024)
+                    player.KillsByEnemyType.Count > HistoryLimits.MaxDailyKills)
                 {
                     throw new InvalidDataException("DailyShape");
                 }

@@ -60,7 +60,7 @@ namespace DiagnosticDamageProbe.History
         /// One fingerprint is kept per identity; once 512 are held the oldest is dropped before the
         /// new one is added.
         /// </summary>
-        internal void Fingerprint(string identity,string day,string hash){Revisions.RemoveAll(r=>r.Identity==identity); if(Revisions.Count>=512)Revisions.RemoveAt(0); Revisions.Add(new RevisionReceipt(identity,day,hash));}
+        internal void Fingerprint(string identity,string day,string hash){Revisions.RemoveAll(r=>r.Identity==identity); if(Revisions.Count>=HistoryLimits.MaxRevisions)Revisions.RemoveAt(0); Revisions.Add(new RevisionReceipt(identity,day,hash));}
         internal void Prune(int maxEncounters,int maxDays) {
             // Sorting by finish time then identity makes the removal below drop the oldest
             // encounters, and matches the order Validate requires.
@@ -76,7 +76,7 @@ namespace DiagnosticDamageProbe.History
             // The world identity must be "world-" followed by 16 hex digits that are not all zero.
             if(string.IsNullOrEmpty(World)||World.Length!=22||!World.StartsWith("world-",StringComparison.Ordinal)||!ulong.TryParse(World.Substring(6),System.Globalization.NumberStyles.AllowHexSpecifier,System.Globalization.CultureInfo.InvariantCulture,out nibble)||nibble==0)throw new System.IO.InvalidDataException("WorldIdentity");
             if(PrunedThroughDay!="")HistoryValidation.Day(PrunedThroughDay);
-            if(Encounters.Count>500||Days.Count>365||Receipts.Count>8192||Revisions.Count>512)throw new System.IO.InvalidDataException("HistoryStateBounds");
+            if(Encounters.Count>HistoryLimits.MaxEncounters||Days.Count>HistoryLimits.MaxDays||Receipts.Count>HistoryLimits.MaxReceiptBuckets||Revisions.Count>HistoryLimits.MaxRevisions)throw new System.IO.InvalidDataException("HistoryStateBounds");
             var identities=new System.Collections.Generic.HashSet<string>(StringComparer.Ordinal); HistoryEncounter previousEncounter=null;
             foreach(var e in Encounters){HistoryValidation.Encounter(e); if(!identities.Add(e.Identity)||(previousEncounter!=null&&(previousEncounter.FinishedUtc>e.FinishedUtc||(previousEncounter.FinishedUtc==e.FinishedUtc&&StringComparer.Ordinal.Compare(previousEncounter.Identity,e.Identity)>=0))))throw new System.IO.InvalidDataException("HistoryOrder");previousEncounter=e;}
             var summaries=new System.Collections.Generic.Dictionary<string,DailySummary>(StringComparer.Ordinal); string previousDay=null;
@@ -87,11 +87,11 @@ namespace DiagnosticDamageProbe.History
             var epochRanges=new System.Collections.Generic.Dictionary<Guid,List<ReceiptRange>>();
             // Buckets for days after the pruned day need a summary; older buckets stay to keep
             // earlier receipts recognised.
-            foreach(var b in Receipts){HistoryValidation.Day(b.Day); if((!summaries.ContainsKey(b.Day)&&StringComparer.Ordinal.Compare(b.Day,PrunedThroughDay)>0)||b.Epoch==Guid.Empty||!buckets.Add(b.Day+b.Epoch.ToString("N"))||b.Ranges.Count==0||b.Ranges.Count>4096)throw new System.IO.InvalidDataException("ReceiptBucket");long previous=0;
+            foreach(var b in Receipts){HistoryValidation.Day(b.Day); if((!summaries.ContainsKey(b.Day)&&StringComparer.Ordinal.Compare(b.Day,PrunedThroughDay)>0)||b.Epoch==Guid.Empty||!buckets.Add(b.Day+b.Epoch.ToString("N"))||b.Ranges.Count==0||b.Ranges.Count>HistoryLimits.MaxBucketRanges)throw new System.IO.InvalidDataException("ReceiptBucket");long previous=0;
                 // Ranges in a bucket must be positive, ascending, disjoint and not adjacent, which
                 // is the merged form Record produces; the checked sum throws on overflow.
                 foreach(var r in b.Ranges){if(r.First<=0||r.Last<r.First||r.First<=previous||(previous>0&&previous<long.MaxValue&&r.First==previous+1))throw new System.IO.InvalidDataException("ReceiptRange");previous=r.Last;long c;counts.TryGetValue(b.Day,out c);counts[b.Day]=checked(c+(r.Last-r.First+1));range++;List<ReceiptRange> ordered;if(!epochRanges.TryGetValue(b.Epoch,out ordered))epochRanges[b.Epoch]=ordered=new List<ReceiptRange>();ordered.Add(r);}}
-            if(range>65536)throw new System.IO.InvalidDataException("ReceiptRangeBounds");
+            if(range>HistoryLimits.MaxReceiptRanges)throw new System.IO.InvalidDataException("ReceiptRangeBounds");
             // The same receipt id may not appear under one epoch in two different day buckets.
             foreach(var ordered in epochRanges.Values){ordered.Sort((a,b)=>a.First.CompareTo(b.First));long last=0;foreach(var r in ordered){if(r.First<=last)throw new System.IO.InvalidDataException("DuplicateReceiptAcrossDays");last=r.Last;}}
             // Each day's encounter count must equal the number of receipt ids recorded for that
