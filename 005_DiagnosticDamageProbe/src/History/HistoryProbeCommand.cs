@@ -114,7 +114,7 @@ namespace DiagnosticDamageProbe.History
                 }
                 kind = query.ToString();
                 int offset = 0;
-                int limit = 20;
+                int limit = HistoryReadLimits.DefaultPage;
                 string key = "";
                 if (query == HistoryQuery.Page)
                 {

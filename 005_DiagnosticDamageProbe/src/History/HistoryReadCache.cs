@@ -54,7 +54,7 @@ namespace DiagnosticDamageProbe.History
             HistoryQuery query,
             double now,
             int offset = 0,
-            int limit = 20,
+            int limit = HistoryReadLimits.DefaultPage,
             string key = "",
             byte mode = 0)
         {
@@ -62,7 +62,7 @@ namespace DiagnosticDamageProbe.History
             // Expired requests are purged first so they do not count against the capacity of 8.
             foreach (var pair in _pending) if (now >= pair.Value.Due) expired.Add(pair.Key);
             foreach (long id in expired) RemovePending(id);
-            if (_pending.Count >= 8) {
+            if (_pending.Count >= HistoryReadLimits.MaxPending) {
                 throw new InvalidOperationException("PendingCapacity");
             }
             // checked makes id overflow throw rather than wrap and reuse an id.
@@ -80,7 +80,7 @@ namespace DiagnosticDamageProbe.History
         }
 
         internal HistoryReadResult Get(
-            HistoryQuery query, int offset = 0, int limit = 20, string key = "")
+            HistoryQuery query, int offset = 0, int limit = HistoryReadLimits.DefaultPage, string key = "")
         {
             // Hard-codes mode 0 and assumes CacheKey has the form query:offset:limit:key. If that
             // format changes, lookups silently miss.
@@ -182,7 +182,7 @@ namespace DiagnosticDamageProbe.History
             // Eviction runs before insertion. The queue may hold keys already removed, which are
             // skipped. A single payload larger than 4 MiB would empty the queue and then throw on
             // Dequeue.
-            while (_entries.Count >= 16 || _bytes + bytes.Length > 4194304)
+            while (_entries.Count >= HistoryReadLimits.MaxCacheEntries || _bytes + bytes.Length > HistoryReadLimits.MaxCacheBytes)
             {
                 string evict = _order.Dequeue();
                 if (_entries.TryGetValue(evict, out var old))

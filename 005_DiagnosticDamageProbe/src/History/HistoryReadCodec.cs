@@ -161,11 +161,11 @@ namespace DiagnosticDamageProbe.History
                 {
                     // Metadata carries either no items or exactly two endpoint rows. With a single
                     // encounter both rows are the same entry, so that case allows duplicates.
-                    case HistoryQuery.Metadata: total = Count(r, 500); days = Days(r); items = Items(r, 2, total == 1); if (((total == 0) != (items.Count == 0)) || (total > 0 && items.Count != 2)) throw new InvalidDataException("MetadataShape"); break;
+                    case HistoryQuery.Metadata: total = Count(r, HistoryLimits.MaxEncounters); days = Days(r); items = Items(r, 2, total == 1); if (((total == 0) != (items.Count == 0)) || (total > 0 && items.Count != 2)) throw new InvalidDataException("MetadataShape"); break;
                     case HistoryQuery.Days: days = Days(r); break;
                     // A page must hold exactly min(Limit, total − Offset) rows, clamped at zero.
                     // For example, total 45, Offset 40, Limit 20 gives 5 rows.
-                    case HistoryQuery.Page: total = Count(r, 500); items = Items(r, q.Limit); if (items.Count != Math.Min(q.Limit, Math.Max(0, total - q.Offset))) throw new InvalidDataException("PageShape"); break;
+                    case HistoryQuery.Page: total = Count(r, HistoryLimits.MaxEncounters); items = Items(r, q.Limit); if (items.Count != Math.Min(q.Limit, Math.Max(0, total - q.Offset))) throw new InvalidDataException("PageShape"); break;
                     case HistoryQuery.Session:
                         var start = Time(r); var totals = Flag(r) ? Daily(r) : null; var hits = new Dictionary<long, double>();
                         // Largest hits are read in the order of the totals' players. A single hit
@@ -186,11 +186,11 @@ namespace DiagnosticDamageProbe.History
         });
         private static void Days(BinaryWriter w, IReadOnlyList<string> days)
         {
-            if (days.Count > 365) throw new InvalidDataException("DaysCount"); w.Write(days.Count); foreach (var d in days) String(w, d, 10);
+            if (days.Count > HistoryLimits.MaxDays) throw new InvalidDataException("DaysCount"); w.Write(days.Count); foreach (var d in days) String(w, d, 10);
         }
         private static IReadOnlyList<string> Days(BinaryReader r)
         {
-            int n = Count(r, 365); var result = new List<string>(n); string previous = null;
+            int n = Count(r, HistoryLimits.MaxDays); var result = new List<string>(n); string previous = null;
             // Day keys must be strictly descending by ordinal order, so duplicates are rejected
             // too.
             for (int i = 0; i < n; i++) { var d = String(r, 10); HistoryValidation.Day(d); if (previous != null && StringComparer.Ordinal.Compare(previous, d) <= 0) throw new InvalidDataException("DaysOrder"); result.Add(d); previous = d; }
@@ -228,9 +228,9 @@ namespace DiagnosticDamageProbe.History
         }
         private static DailySummary Daily(BinaryReader r)
         {
-            var day = String(r, 10); var count = Counter(r); var duration = Number(r); int n = Count(r, 256); var players = new List<DailyPlayer>(n);
-            for (int i = 0; i < n; i++) { var id = r.ReadInt64(); var name = String(r, 64); var stamp = Time(r); var encounters = Counter(r); var total = Number(r); var types = new double[9]; for (int k = 0; k < 9; k++) types[k] = Number(r); var defense = new DetailsDefense(Number(r), Number(r), Counter(r), Counter(r), Counter(r), Number(r), Counter(r)); var deaths = Counter(r); int kills = Count(r, 1024); var enemyKills = new List<DetailsKill>(kills); for (int k = 0; k < kills; k++) enemyKills.Add(new DetailsKill(String(r), Counter(r))); players.Add(new DailyPlayer(id, name, stamp, encounters, total, types, defense, deaths, enemyKills)); }
-            int entities = Count(r, 1024); var enemies = new List<DetailsEnemy>(entities); for (int i = 0; i < entities; i++) enemies.Add(new DetailsEnemy(String(r), Counter(r), Counter(r)));
+            var day = String(r, 10); var count = Counter(r); var duration = Number(r); int n = Count(r, HistoryLimits.MaxDailyPlayers); var players = new List<DailyPlayer>(n);
+            for (int i = 0; i < n; i++) { var id = r.ReadInt64(); var name = String(r, 64); var stamp = Time(r); var encounters = Counter(r); var total = Number(r); var types = new double[9]; for (int k = 0; k < 9; k++) types[k] = Number(r); var defense = new DetailsDefense(Number(r), Number(r), Counter(r), Counter(r), Counter(r), Number(r), Counter(r)); var deaths = Counter(r); int kills = Count(r, HistoryLimits.MaxDailyKills); var enemyKills = new List<DetailsKill>(kills); for (int k = 0; k < kills; k++) enemyKills.Add(new DetailsKill(String(r), Counter(r))); players.Add(new DailyPlayer(id, name, stamp, encounters, total, types, defense, deaths, enemyKills)); }
+            int entities = Count(r, HistoryLimits.MaxDailyEnemies); var enemies = new List<DetailsEnemy>(entities); for (int i = 0; i < entities; i++) enemies.Add(new DetailsEnemy(String(r), Counter(r), Counter(r)));
             var result = new DailySummary(day, count, duration, players, enemies); HistoryValidation.Daily(result); return result;
         }
         internal static string SemanticHash(HistoryReadResult result)

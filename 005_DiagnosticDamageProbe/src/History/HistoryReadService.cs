@@ -36,8 +36,8 @@ namespace DiagnosticDamageProbe.History
             }
             // The first page is the newest 20 of at most 500 retained encounters, taken after the
             // session read succeeded.
-            HistoryListItem[] firstPage = _store.GetRecentEncounters(500)
-                .Take(20).Select(HistoryListItem.From).ToArray();
+            HistoryListItem[] firstPage = _store.GetRecentEncounters(HistoryLimits.MaxEncounters)
+                .Take(HistoryReadLimits.DefaultPage).Select(HistoryListItem.From).ToArray();
             // If the store or session advanced between the read and building the page, the summary
             // and page could disagree, so the snapshot is refused instead of mixing revisions.
             if (result.HistoryRevision != _store.Revision ||
@@ -76,7 +76,7 @@ namespace DiagnosticDamageProbe.History
             {
                 case HistoryQuery.Metadata:
                     {
-                        var recent = _store.GetRecentEncounters(500);
+                        var recent = _store.GetRecentEncounters(HistoryLimits.MaxEncounters);
                         return Result(request, status,
                             _store.GetAvailableDays(),
                             recent.Count == 0 ? System.Array.Empty<HistoryListItem>() :
@@ -93,7 +93,7 @@ namespace DiagnosticDamageProbe.History
                         CurrentSession.Read(), null, null);
                 case HistoryQuery.Page:
                     return Result(request, status, null,
-                        _store.GetRecentEncounters(500)
+                        _store.GetRecentEncounters(HistoryLimits.MaxEncounters)
                             .Skip(request.Offset).Take(request.Limit).Select(HistoryListItem.From).ToArray(),
                         null, null, null);
                 case HistoryQuery.Detail:

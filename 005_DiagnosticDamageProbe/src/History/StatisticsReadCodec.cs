@@ -11,7 +11,7 @@ namespace DiagnosticDamageProbe.History
             // The size check reserves 12 header bytes plus 10 bytes per item day key; past 1 MiB
             // the result is replaced by a PayloadTooLarge failure.
             byte[] body = HistoryReadCodec.EncodeBoundedResponse(result);
-            if (body.Length + 12 + result.Items.Count * 10 > 1048576)
+            if (body.Length + 12 + result.Items.Count * 10 > HistoryReadLimits.MaxResponseBytes)
             {
                 result = result.Failure(HistoryReadStatus.PayloadTooLarge);
                 body = HistoryReadCodec.EncodeResponse(result);
@@ -40,14 +40,14 @@ namespace DiagnosticDamageProbe.History
 
         internal static HistoryReadResult Decode(byte[] bytes)
         {
-            if (bytes == null || bytes.Length > 1048576)
+            if (bytes == null || bytes.Length > HistoryReadLimits.MaxResponseBytes)
                 throw new InvalidDataException("StatisticsPacketSize");
             using (var memory = new MemoryStream(bytes, false))
             using (var reader = new BinaryReader(memory, System.Text.Encoding.ASCII))
             {
                 if (reader.ReadInt32() != 1) throw new InvalidDataException("IncompatibleSchema");
                 int bodyLength = reader.ReadInt32();
-                if (bodyLength < 1 || bodyLength > 1048576 ||
+                if (bodyLength < 1 || bodyLength > HistoryReadLimits.MaxResponseBytes ||
                     bodyLength > memory.Length - memory.Position)
                     throw new InvalidDataException("StatisticsBodySize");
                 HistoryReadResult result = HistoryReadCodec.DecodeResponse(
@@ -55,7 +55,7 @@ namespace DiagnosticDamageProbe.History
                 int dayCount = reader.ReadInt32();
                 // The trailer must hold exactly one 10-byte key per decoded item, at most 50, with
                 // no bytes left over.
-                if (dayCount != result.Items.Count || dayCount > 50 ||
+                if (dayCount != result.Items.Count || dayCount > HistoryReadLimits.MaxPage ||
                     memory.Length - memory.Position != dayCount * 10L)
                     throw new InvalidDataException("StatisticsDayCount");
                 var decorated = new List<HistoryListItem>(dayCount);
@@ -84,7 +84,7 @@ namespace DiagnosticDamageProbe.History
         internal CombatSessionSummary SessionSummary => Data.Session;
         internal int RetainedEncounterCount => Data.TotalEncounterCount;
         internal System.Collections.Generic.IReadOnlyList<HistoryListItem> FirstHistoryPage => Data.Items;
-        internal int PageSize => 20;
+        internal int PageSize => HistoryReadLimits.DefaultPage;
         /// <summary>
         /// More pages exist when the first page holds fewer items than the store retains.
         /// </summary>

@@ -99,7 +99,7 @@ internal static class StatisticsSnapshotCodec
                 w.WriteEndArray(); w.WriteEndObject();
                 w.WritePropertyName("HistoryMetadata"); w.WriteStartObject();
                 // PageSize is fixed at 20 and the decoder rejects any other value.
-                Field(w, "RetainedEncounterCount", source.TotalEncounterCount); Field(w, "PageSize", 20);
+                Field(w, "RetainedEncounterCount", source.TotalEncounterCount); Field(w, "PageSize", HistoryReadLimits.DefaultPage);
                 w.WriteEndObject();
                 w.WritePropertyName("FirstHistoryPage"); w.WriteStartArray();
                 foreach (HistoryListItem item in source.Items)
@@ -134,7 +134,7 @@ internal static class StatisticsSnapshotCodec
         if (Long(root, "Schema") != Schema) throw new System.IO.InvalidDataException("IncompatibleSchema");
         // A decoded request is always a first-page session query, whatever the sender's original
         // request held.
-        var request = new HistoryReadRequest(GuidValue(root, "ConnectionId"), Long(root, "RequestId"), GuidValue(root, "ExpectedSession", true), HistoryQuery.Session, 0, 20, "");
+        var request = new HistoryReadRequest(GuidValue(root, "ConnectionId"), Long(root, "RequestId"), GuidValue(root, "ExpectedSession", true), HistoryQuery.Session, 0, HistoryReadLimits.DefaultPage, "");
         request.Validate();
         string world = String(root, "WorldIdentity", 22); System.Guid epoch = GuidValue(root, "HostEpoch");
         System.Guid session = GuidValue(root, "SessionId"); long history = Counter(root, "HistoryRevision"); long summary = Counter(root, "SessionRevision");
@@ -159,10 +159,10 @@ internal static class StatisticsSnapshotCodec
         var sessionSummary = new CombatSessionSummary(session, started, totals, largest);
         JObject hm = Object(root["HistoryMetadata"]); Shape(hm, "RetainedEncounterCount", "PageSize");
         int retained = checked((int)Long(hm, "RetainedEncounterCount"));
-        if (retained < 0 || retained > 500 || Long(hm, "PageSize") != 20) throw new System.IO.InvalidDataException("StatisticsMetadata");
+        if (retained < 0 || retained > HistoryLimits.MaxEncounters || Long(hm, "PageSize") != HistoryReadLimits.DefaultPage) throw new System.IO.InvalidDataException("StatisticsMetadata");
         // The page must hold exactly min(20, retained) items, for example 7 items when 7 are
         // retained, or 20 when 300 are.
-        JArray page = Array(root, "FirstHistoryPage"); if (page.Count != System.Math.Min(20, retained)) throw new System.IO.InvalidDataException("StatisticsFirstPageShape");
+        JArray page = Array(root, "FirstHistoryPage"); if (page.Count != System.Math.Min(HistoryReadLimits.DefaultPage, retained)) throw new System.IO.InvalidDataException("StatisticsFirstPageShape");
         var items = new System.Collections.Generic.List<HistoryListItem>(); HistoryListItem? previous = null;
         foreach (JToken token in page)
         {
@@ -209,7 +209,7 @@ internal static class StatisticsSnapshotCodec
         HistoryReadResult d = snapshot.Data;
         var comparable = new StatisticsSnapshot(new HistoryReadResult(
             new HistoryReadRequest(new System.Guid("11111111-1111-1111-1111-111111111111"), 1, System.Guid.Empty,
-                HistoryQuery.Session, 0, 20, ""),
+                HistoryQuery.Session, 0, HistoryReadLimits.DefaultPage, ""),
             d.Status, d.WorldIdentity, d.HostEpoch, d.SessionId, d.HistoryRevision, d.SessionRevision,
             d.TotalEncounterCount, null, d.Items, d.Session, null, null));
         using var sha = System.Security.Cryptography.SHA256.Create();
