@@ -85,20 +85,20 @@ internal static class DailySummaryAggregator
 
         foreach (var player in after.Players)
         {
-            Snapshot.DetailsPlayer? before_player = null;
+            Snapshot.DetailsPlayer? beforePlayer = null;
             foreach (var item in before.Players)
-                if (item.PlayerId == player.PlayerId) before_player = item;
+                if (item.PlayerId == player.PlayerId) beforePlayer = item;
             var previous = new Dictionary<string, long>(StringComparer.Ordinal);
-            foreach (var kill in before_player!.KillsByEnemyType)
+            foreach (var kill in beforePlayer!.KillsByEnemyType)
                 previous[kill.PrefabId] = kill.Count;
             var delta = new List<Snapshot.DetailsKill>();
             // Kill counts may only grow. Going from 2 before to 5 after adds a delta of 3, while 5
             // to 2 is rejected.
             foreach (var kill in player.KillsByEnemyType)
             {
-                previous.TryGetValue(kill.PrefabId, out long old_value);
-                if (kill.Count < old_value) throw new InvalidDataException("KillRevisionDecreased");
-                delta.Add(new(kill.PrefabId, kill.Count - old_value));
+                previous.TryGetValue(kill.PrefabId, out long oldValue);
+                if (kill.Count < oldValue) throw new InvalidDataException("KillRevisionDecreased");
+                delta.Add(new(kill.PrefabId, kill.Count - oldValue));
                 previous.Remove(kill.PrefabId);
             }
             // A prefab present before but missing after is allowed only if its old count was zero.

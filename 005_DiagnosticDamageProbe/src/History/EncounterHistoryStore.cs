@@ -185,9 +185,9 @@ internal sealed class EncounterHistoryStore : IDisposable
     {
         // Tries the main file first, then the backup. A file that fails to load is moved aside
         // before the next one is tried.
-        bool damaged = File.Exists(FilePath);
+        bool mainExists = File.Exists(FilePath);
         HistoryState? loaded = null;
-        if (damaged) loaded = TryLoad(FilePath);
+        if (mainExists) loaded = TryLoad(FilePath);
         if (loaded is null && File.Exists(FilePath + ".bak"))
         {
             loaded = TryLoad(FilePath + ".bak");

@@ -112,27 +112,27 @@ namespace DiagnosticDamageProbe.History
             Schema(r); return Request(r);
         });
         private static void Schema(BinaryReader r) { if (r.ReadInt32() != HistoryReadLimits.Schema) throw new InvalidDataException("IncompatibleSchema"); }
-        internal static byte[] EncodeResponse(HistoryReadResult a) => Write(HistoryReadLimits.MaxResponseBytes, w =>
+        internal static byte[] EncodeResponse(HistoryReadResult result) => Write(HistoryReadLimits.MaxResponseBytes, w =>
         {
             // The header is always written, even on failure, so the client can match the reply to
             // its request and session. The query-specific body follows only on Ok.
-            w.Write(HistoryReadLimits.Schema); Request(w, a.Request); w.Write((byte)a.Status); String(w, a.WorldIdentity, 22); w.Write(a.HostEpoch.ToByteArray()); w.Write(a.SessionId.ToByteArray()); w.Write(a.HistoryRevision); w.Write(a.SessionRevision);
-            if (a.Status != HistoryReadStatus.Ok) return;
-            switch (a.Request.Query)
+            w.Write(HistoryReadLimits.Schema); Request(w, result.Request); w.Write((byte)result.Status); String(w, result.WorldIdentity, 22); w.Write(result.HostEpoch.ToByteArray()); w.Write(result.SessionId.ToByteArray()); w.Write(result.HistoryRevision); w.Write(result.SessionRevision);
+            if (result.Status != HistoryReadStatus.Ok) return;
+            switch (result.Request.Query)
             {
-                case HistoryQuery.Metadata: w.Write(a.TotalEncounterCount); Days(w, a.Days); Items(w, a.Items); break;
-                case HistoryQuery.Days: Days(w, a.Days); break;
-                case HistoryQuery.Page: w.Write(a.TotalEncounterCount); Items(w, a.Items); break;
+                case HistoryQuery.Metadata: w.Write(result.TotalEncounterCount); Days(w, result.Days); Items(w, result.Items); break;
+                case HistoryQuery.Days: Days(w, result.Days); break;
+                case HistoryQuery.Page: w.Write(result.TotalEncounterCount); Items(w, result.Items); break;
                 case HistoryQuery.Session:
-                    w.Write(a.Session.StartedUtc.UtcTicks); w.Write(a.Session.Totals != null);
+                    w.Write(result.Session.StartedUtc.UtcTicks); w.Write(result.Session.Totals != null);
                     // One largest hit is written per player, in Totals.Players order, and the
                     // decoder relies on that same order. A player missing from LargestHits throws
                     // KeyNotFoundException.
-                    if (a.Session.Totals != null) { Daily(w, a.Session.Totals); foreach (var p in a.Session.Players) w.Write(a.Session.LargestHits[p.PlayerId]); }
+                    if (result.Session.Totals != null) { Daily(w, result.Session.Totals); foreach (var p in result.Session.Players) w.Write(result.Session.LargestHits[p.PlayerId]); }
                     break;
-                case HistoryQuery.Daily: Daily(w, a.Daily); break;
+                case HistoryQuery.Daily: Daily(w, result.Daily); break;
                 case HistoryQuery.Detail:
-                    var e = a.Detail; w.Write(e.StartedUtc.UtcTicks); w.Write(e.FinishedUtc.UtcTicks); w.Write(e.FinalizedUtc.UtcTicks); String(w, e.DayKey, 10);
+                    var e = result.Detail; w.Write(e.StartedUtc.UtcTicks); w.Write(e.FinishedUtc.UtcTicks); w.Write(e.FinalizedUtc.UtcTicks); String(w, e.DayKey, 10);
                     // The completed encounter is wrapped in a snapshot so the existing details
                     // codec can carry it. The decoder then requires no active part and a present
                     // completed part.
@@ -141,12 +141,12 @@ namespace DiagnosticDamageProbe.History
                     break;
             }
         });
-        internal static byte[] EncodeBoundedResponse(HistoryReadResult a)
+        internal static byte[] EncodeBoundedResponse(HistoryReadResult result)
         {
             // When the full answer does not fit, the reply falls back to a header-only
             // PayloadTooLarge result. Only the two size messages are caught, so any other invalid
             // data still propagates.
-            try { return EncodeResponse(a); } catch (InvalidDataException x) when (x.Message == "PayloadTooLarge" || x.Message == "PacketSize") { return EncodeResponse(a.Failure(HistoryReadStatus.PayloadTooLarge)); }
+            try { return EncodeResponse(result); } catch (InvalidDataException x) when (x.Message == "PayloadTooLarge" || x.Message == "PacketSize") { return EncodeResponse(result.Failure(HistoryReadStatus.PayloadTooLarge)); }
         }
         internal static HistoryReadResult DecodeResponse(byte[] bytes) => Read(bytes, HistoryReadLimits.MaxResponseBytes, r =>
         {

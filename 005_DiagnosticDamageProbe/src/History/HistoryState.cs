@@ -72,9 +72,9 @@ namespace DiagnosticDamageProbe.History
             // their day to still have a summary.
             Revisions.RemoveAll(r=>StringComparer.Ordinal.Compare(r.Day,PrunedThroughDay)<=0); }
         internal void Validate() {
-            ulong nibble;
+            ulong uid;
             // The world identity must be "world-" followed by 16 hex digits that are not all zero.
-            if(string.IsNullOrEmpty(World)||World.Length!=22||!World.StartsWith("world-",StringComparison.Ordinal)||!ulong.TryParse(World.Substring(6),System.Globalization.NumberStyles.AllowHexSpecifier,System.Globalization.CultureInfo.InvariantCulture,out nibble)||nibble==0)throw new System.IO.InvalidDataException("WorldIdentity");
+            if(string.IsNullOrEmpty(World)||World.Length!=22||!World.StartsWith("world-",StringComparison.Ordinal)||!ulong.TryParse(World.Substring(6),System.Globalization.NumberStyles.AllowHexSpecifier,System.Globalization.CultureInfo.InvariantCulture,out uid)||uid==0)throw new System.IO.InvalidDataException("WorldIdentity");
             if(PrunedThroughDay!="")HistoryValidation.Day(PrunedThroughDay);
             if(Encounters.Count>HistoryLimits.MaxEncounters||Days.Count>HistoryLimits.MaxDays||Receipts.Count>HistoryLimits.MaxReceiptBuckets||Revisions.Count>HistoryLimits.MaxRevisions)throw new System.IO.InvalidDataException("HistoryStateBounds");
             var identities=new System.Collections.Generic.HashSet<string>(StringComparer.Ordinal); HistoryEncounter previousEncounter=null;

@@ -144,7 +144,7 @@ internal static class StatisticsSnapshotCodec
         if (status != (long)HistoryReadStatus.Ok)
         {
             Shape(root, "Schema", "ConnectionId", "RequestId", "ExpectedSession", "WorldIdentity", "HostEpoch", "SessionId", "HistoryRevision", "SessionRevision", "Status");
-            return new StatisticsSnapshot(new HistoryReadResult(request, (HistoryReadStatus)(byte)status, world, epoch, session, history, summary, 0, null, null, null, null, null));
+            return new StatisticsSnapshot(new HistoryReadResult(request, (HistoryReadStatus)status, world, epoch, session, history, summary, 0, null, null, null, null, null));
         }
         Shape(root, "Schema", "ConnectionId", "RequestId", "ExpectedSession", "WorldIdentity", "HostEpoch", "SessionId", "HistoryRevision", "SessionRevision", "Status", "SessionSummary", "HistoryMetadata", "FirstHistoryPage");
         JObject sm = Object(root["SessionSummary"]); Shape(sm, "StartedUtc", "Totals", "LargestHits");
@@ -169,17 +169,17 @@ internal static class StatisticsSnapshotCodec
             JObject o = Object(token); Shape(o, "EncounterIdentity", "EncounterId", "DayKey", "StartedUtc", "FinishedUtc", "Duration", "PlayerCount", "TotalEnemiesKilled");
             string identity = String(o, "EncounterIdentity", 53); HistoryReadLimits.Identity(identity);
             long id = Counter(o, "EncounterId"); string day = String(o, "DayKey", 10); HistoryValidation.Day(day);
-            System.DateTimeOffset st = Timestamp(o, "StartedUtc"), fi = Timestamp(o, "FinishedUtc"); double duration = Number(o["Duration"]);
+            System.DateTimeOffset start = Timestamp(o, "StartedUtc"), finish = Timestamp(o, "FinishedUtc"); double duration = Number(o["Duration"]);
             int players = checked((int)Long(o, "PlayerCount")); long kills = Counter(o, "TotalEnemiesKilled");
             // The identity must end in ":" plus the encounter id, and the stated duration must
             // match FinishedUtc minus StartedUtc to within a millisecond.
             if (id <= 0 || !identity.EndsWith(":" + id.ToString(CultureInfo.InvariantCulture), System.StringComparison.Ordinal)
-                || st > fi || System.Math.Abs((fi - st).TotalSeconds - duration) > 0.001 || players < 1 || players > 64) throw new System.IO.InvalidDataException("StatisticsPageItem");
+                || start > finish || System.Math.Abs((finish - start).TotalSeconds - duration) > 0.001 || players < 1 || players > 64) throw new System.IO.InvalidDataException("StatisticsPageItem");
             // Items must come newest finished first, with ties broken by strictly descending
             // ordinal identity, so duplicates and unsorted pages are rejected.
-            if (previous != null && (previous.FinishedUtc < fi || previous.FinishedUtc == fi && System.StringComparer.Ordinal.Compare(previous.Identity, identity) <= 0))
+            if (previous != null && (previous.FinishedUtc < finish || previous.FinishedUtc == finish && System.StringComparer.Ordinal.Compare(previous.Identity, identity) <= 0))
                 throw new System.IO.InvalidDataException("StatisticsPageOrder");
-            items.Add(previous = new HistoryListItem(identity, id, st, fi, duration, players, kills, day));
+            items.Add(previous = new HistoryListItem(identity, id, start, finish, duration, players, kills, day));
         }
         return new StatisticsSnapshot(new HistoryReadResult(request, HistoryReadStatus.Ok, world, epoch, session, history, summary, retained, null, items, sessionSummary, null, null));
     }
