@@ -66,8 +66,7 @@ internal sealed class CombatSessionAccumulator
                 // 'before' must equal the stored version, and both must give the same fingerprint
                 // with the flag set. Only what that fingerprint leaves out may change.
                 if(previousFingerprint!=HistoryJson.Fingerprint(before,false)||HistoryJson.Fingerprint(before,true)!=HistoryJson.Fingerprint(after,true))throw new InvalidDataException("SessionCorrectionMismatch");
-                DailySummary next=DailySummaryAggregator.ReviseKills(_totals,before,after);
-                _totals=next;_corrections[after.EncounterId]=currentFingerprint;Revision++;Log("CombatSessionEncounterCorrected");
+                _totals=DailySummaryAggregator.ReviseKills(_totals,before,after);_corrections[after.EncounterId]=currentFingerprint;Revision++;Log("CombatSessionEncounterCorrected");
             }
         }catch(Exception error) when (error is InvalidDataException or ArgumentException or OverflowException){Available=false;Log("CombatSessionUnavailable reason="+error.GetType().Name);}
     }
