@@ -357,7 +357,7 @@ namespace DiagnosticDamageProbe.Snapshot
                 previousPlayer = p.PlayerId; any = true;
                 contains |= p.PlayerId == s.TargetPlayerId;
                 // Names may be empty; prefab ids may not.
-                Text(p.PlayerName, 64, true); Number(p.TotalDamage); Number(p.Dps);
+                Text(p.PlayerName, MaxNameChars, true); Number(p.TotalDamage); Number(p.Dps);
                 Number(p.LargestHit); Number(p.PolicyScaledDamage); Counter(p.Deaths);
                 if (p.DamageByType.Count != 9 || p.KillsByEnemyType.Count > MaxKills || p.Defense == null)
                 {
