@@ -44,8 +44,8 @@ namespace DiagnosticDamageProbe
         internal static bool Owner(Character c)
         {
             // A missing character or view counts as not owned.
-            var nv = (bool)c ? c.GetComponent<ZNetView>() : null;
-            return (bool)nv && nv.IsValid() && nv.IsOwner();
+            var nv = c ? c.GetComponent<ZNetView>() : null;
+            return nv && nv.IsValid() && nv.IsOwner();
         }
         internal static LogFields Fields(string hook, Character victim, HitData hit = null)
         {
@@ -132,19 +132,19 @@ namespace DiagnosticDamageProbe
         internal static Analytics.ActorId Id(Character? c)
         {
             var net = c ? c.GetComponent<ZNetView>() : null;
-            var z = (bool)net && net.IsValid() ? net.GetZDO() : null;
+            var z = net && net.IsValid() ? net.GetZDO() : null;
             // Returns default when there is no valid ZDO, so callers check IsValid.
             return z == null ? default : new Analytics.ActorId(z.m_uid.UserID, z.m_uid.ID);
         }
         internal static Analytics.ActorEvidence? CaptureActor(Character? actor, Character? counterpart)
         {
-            if (!(bool)actor)
+            if (!actor)
             {
                 return null;
             }
             try
             {
-                var net = actor!.GetComponent<ZNetView>(); var z = (bool)net && net.IsValid() ? net.GetZDO() : null;
+                var net = actor!.GetComponent<ZNetView>(); var z = net && net.IsValid() ? net.GetZDO() : null;
                 if (z == null)
                 {
                     return null;
@@ -153,7 +153,7 @@ namespace DiagnosticDamageProbe
                 // Hostility is judged against the counterpart if it is a player, otherwise against
                 // the local player. Players are never marked hostile.
                 var peer = counterpart is Player ? counterpart : Player.m_localPlayer;
-                var hostile = (bool)peer && !actor.IsPlayer() && BaseAI.IsEnemy(actor, peer);
+                var hostile = peer && !actor.IsPlayer() && BaseAI.IsEnemy(actor, peer);
                 var staff = actor.GetFaction() == Character.Faction.PlayerSpawned;
                 return new Analytics.ActorEvidence(new Analytics.ActorId(z.m_uid.UserID, z.m_uid.ID), prefab, actor.IsPlayer(), actor.IsTamed(), hostile, staff, prefab == "staff_greenroots_tentaroot");
             }

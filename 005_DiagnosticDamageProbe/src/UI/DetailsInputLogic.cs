@@ -182,7 +182,7 @@ namespace DiagnosticDamageProbe.UI
             // scrolls toward the top. For example, a delta of 0.2 moves up 3 rows and a delta of
             // -1.5 moves down 6.
             double rows = Math.Sign(delta) * Math.Ceiling(Math.Abs(delta)) * 3;
-            return (int)Math.Max(0, Math.Min((double)Math.Max(0, count - visible), offset - rows));
+            return (int)Math.Max(0, Math.Min(Math.Max(0, count - visible), offset - rows));
         }
         internal static float ThumbFraction(int count, int visible) { return count > visible ? (float)visible / count : 1f; }
         /// <summary>

@@ -73,7 +73,7 @@ namespace DiagnosticDamageProbe.UI
             // A blank player name falls back to the localized "Player" label followed by the
             // numeric id, so every row still has a readable name.
             PlayerId = player.PlayerId; Name = DetailsFormat.Name(string.IsNullOrWhiteSpace(player.PlayerName) ? text(DetailsStrings.Token("player")) + " " + player.PlayerId.ToString(CultureInfo.InvariantCulture) : player.PlayerName);
-            Damage = DetailsFormat.Amount(player.TotalDamage); Dps = DetailsFormat.Dps(player.Dps); Kills = DetailsFormat.Count(player.TotalKills); Deaths = DetailsFormat.Count((long)player.Deaths);
+            Damage = DetailsFormat.Amount(player.TotalDamage); Dps = DetailsFormat.Dps(player.Dps); Kills = DetailsFormat.Count(player.TotalKills); Deaths = DetailsFormat.Count(player.Deaths);
         }
     }
 

@@ -65,7 +65,7 @@ internal static class StatisticsPresenter
         // The status follows only the load of the active tab. Summary uses the session load and
         // History uses the detail load.
         bool summary=state.Tab==StatisticsTab.Summary;var load=summary?state.SessionLoad:state.DetailLoad;string status=load==StatisticsLoad.NotFound?T("not_found"):load==StatisticsLoad.Failed?T("error"):load==StatisticsLoad.Loading?T("loading"):"";string header="";
-        long selected=summary?state.SummaryPlayer:state.DetailPlayer;double damage=0,largest=0,enemyTotal=0;double? dps=null;IReadOnlyList<double> types=null;DetailsDefense defense=null;IReadOnlyList<DetailsKill> kills=null;IReadOnlyList<DetailsEnemy> details=null;
+        long selected=summary?state.SummaryPlayer:state.DetailPlayer;double damage=0,largest=0;double? dps=null;IReadOnlyList<double> types=null;DetailsDefense defense=null;IReadOnlyList<DetailsKill> kills=null;IReadOnlyList<DetailsEnemy> details=null;
         if(summary&&load==StatisticsLoad.Ready&&state.Session is CombatSessionSummary session)
         {
             header=T("current")+" — "+T("session_encounters")+": "+DetailsFormat.Count(session.EncounterCount)+"    "+T("time")+": "+DetailsFormat.Duration(session.TotalCombatDuration)+"    "+T("killed")+": "+DetailsFormat.Count(session.TotalEnemiesKilled);
