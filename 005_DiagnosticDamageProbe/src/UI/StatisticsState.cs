@@ -27,7 +27,7 @@ internal sealed class StatisticsState
     /// <summary>
     /// Paging stops at the retained total or at 500 rows, whichever comes first.
     /// </summary>
-    internal int Total=>Snapshot?.RetainedEncounterCount??0;internal bool CanLoadMore=>Open&&!_snapshotPending&&PageLoad==StatisticsLoad.Ready&&!_pagePending&&_rows.Count<Total&&_rows.Count<500;
+    internal int Total=>Snapshot?.RetainedEncounterCount??0;internal bool CanLoadMore=>Open&&!_snapshotPending&&PageLoad==StatisticsLoad.Ready&&!_pagePending&&_rows.Count<Total&&_rows.Count<HistoryReadLimits.MaxOffset;
 
  internal StatisticsState(Func<Action<StatisticsSnapshot,string>,long> snapshotRequest,Func<HistoryQuery,int,int,string,Action<HistoryReadResult,string>,long> request,Action<long> cancel,Func<double> now,Action<string> log=null)
  {_snapshotRequest=snapshotRequest;_request=request;_cancel=cancel;_now=now;_log=log;_readRows=_rows.AsReadOnly();}
@@ -78,12 +78,12 @@ internal sealed class StatisticsState
  /// If the history revision changed between pages, the offsets are no longer valid, so the list is
  /// reloaded. Rows are deduplicated by Identity and capped at 500.
  /// </summary>
- internal void More(){if(!CanLoadMore)return;_pagePending=true;int offset=_rows.Count;Send(done=>_request(HistoryQuery.Page,offset,20,"",done),(result,ok)=>{_pagePending=false;if(ok&&result.HistoryRevision!=Snapshot.HistoryRevision){_rows.Clear();Refresh(false);return;}if(ok){var seen=new HashSet<string>();foreach(var row in _rows)seen.Add(row.Identity);foreach(var row in result.Items)if(_rows.Count<500&&seen.Add(row.Identity))_rows.Add(row);Log("StatisticsUiHistoryPageApplied");}else{ClearData();DetailLoad=PageLoad=StatisticsLoad.Failed;SessionLoad=StatisticsLoad.Failed;Stale=true;Log("StatisticsUiRequestFailed");}});}
+ internal void More(){if(!CanLoadMore)return;_pagePending=true;int offset=_rows.Count;Send(done=>_request(HistoryQuery.Page,offset,HistoryReadLimits.DefaultPage,"",done),(result,ok)=>{_pagePending=false;if(ok&&result.HistoryRevision!=Snapshot.HistoryRevision){_rows.Clear();Refresh(false);return;}if(ok){var seen=new HashSet<string>();foreach(var row in _rows)seen.Add(row.Identity);foreach(var row in result.Items)if(_rows.Count<HistoryReadLimits.MaxOffset&&seen.Add(row.Identity))_rows.Add(row);Log("StatisticsUiHistoryPageApplied");}else{ClearData();DetailLoad=PageLoad=StatisticsLoad.Failed;SessionLoad=StatisticsLoad.Failed;Stale=true;Log("StatisticsUiRequestFailed");}});}
     /// <summary>
     /// Ignored while any snapshot or detail load is pending, or when the identity is not in the
     /// list. A NotFound status is kept apart from a general failure.
     /// </summary>
-    internal void SelectEncounter(string identity){if(!Open||_snapshotPending||_detailPending||!_rows.Exists(r=>r.Identity==identity))return;SelectedEncounter=identity;Detail=null;DetailLoad=StatisticsLoad.Loading;_detailPending=true;Section=DetailsSection.Damage;Changed?.Invoke();Send(done=>_request(HistoryQuery.Detail,0,20,identity,done),(a,ok)=>{_detailPending=false;Detail=ok?a.Detail:null;DetailLoad=ok?StatisticsLoad.Ready:(a?.Status==HistoryReadStatus.NotFound?StatisticsLoad.NotFound:StatisticsLoad.Failed);Log(ok?"StatisticsUiDetailApplied":"StatisticsUiRequestFailed");});}
+    internal void SelectEncounter(string identity){if(!Open||_snapshotPending||_detailPending||!_rows.Exists(r=>r.Identity==identity))return;SelectedEncounter=identity;Detail=null;DetailLoad=StatisticsLoad.Loading;_detailPending=true;Section=DetailsSection.Damage;Changed?.Invoke();Send(done=>_request(HistoryQuery.Detail,0,HistoryReadLimits.DefaultPage,identity,done),(a,ok)=>{_detailPending=false;Detail=ok?a.Detail:null;DetailLoad=ok?StatisticsLoad.Ready:(a?.Status==HistoryReadStatus.NotFound?StatisticsLoad.NotFound:StatisticsLoad.Failed);Log(ok?"StatisticsUiDetailApplied":"StatisticsUiRequestFailed");});}
     /// <summary>
     /// Exceptions from the logger are swallowed so that logging never breaks state changes.
     /// </summary>
