@@ -323,7 +323,7 @@ internal sealed class CombatDetailsUiController
         // Centre pivot keeps the panel centred while TickCore scales it.
         _panelRect.anchorMin = _panelRect.anchorMax = _panelRect.pivot = new Vector2(0.5f, 0.5f);
         _panelRect.anchoredPosition = Vector2.zero;
-        _panelRect.sizeDelta = new Vector2(1420f, 1000f);
+        _panelRect.sizeDelta = new Vector2(DetailsLayout.Width, DetailsLayout.Height);
         var background = _panel.GetComponent<Image>();
         background.color = new Color(0.055f, 0.065f, 0.08f, 0.96f);
         background.raycastTarget = false;
@@ -338,9 +338,9 @@ internal sealed class CombatDetailsUiController
             _scoreHeader[column] = Text("ScoreHeader" + column, 48, 118, 100, 30, 22);
             UiRowStyle.Score(_scoreHeader[column], 48, 118, 1316, 30, column);
         }
-        for (var row = 0; row < 6; row++)
+        for (var row = 0; row < DetailsLayout.ScoreRows; row++)
         {
-            var y = 154 + row * 36;
+            var y = DetailsLayout.ScoreTop + row * DetailsLayout.ScoreRowHeight;
             _highlights.Add(Image("PlayerBackground" + row, 40, y, 1332, 35, UiRowStyle.Shade(row)));
             var cells = new Text[5];
             for (var column = 0; column < 5; column++)
@@ -350,47 +350,47 @@ internal sealed class CombatDetailsUiController
             }
             _score.Add(cells);
         }
-        _playerTrack = Image("PlayerScrollTrack", 1380, 154, 6, 216,
+        _playerTrack = Image("PlayerScrollTrack", 1380, DetailsLayout.ScoreTop, 6, 216,
             new Color(1f, 1f, 1f, 0.09f));
-        _playerThumb = Image("PlayerScrollThumb", 1380, 154, 6, 30,
+        _playerThumb = Image("PlayerScrollThumb", 1380, DetailsLayout.ScoreTop, 6, 30,
             new Color(0.6f, 0.67f, 0.72f, 0.8f));
         _defeated = Text("Defeated", 40, 380, 1332, 32, 22, TextAnchor.MiddleRight);
 
         for (var tab = 0; tab < 3; tab++)
         {
-            _tabImages.Add(Image("SectionTab" + tab, 40 + tab * 444, 424, 438, 48, Color.clear));
-            _tabTexts.Add(Text("SectionLabel" + tab, 40 + tab * 444, 424, 438, 48, 26, TextAnchor.MiddleCenter, true));
+            _tabImages.Add(Image("SectionTab" + tab, 40 + tab * 444, DetailsLayout.TabTop, 438, DetailsLayout.TabHeight, Color.clear));
+            _tabTexts.Add(Text("SectionLabel" + tab, 40 + tab * 444, DetailsLayout.TabTop, 438, DetailsLayout.TabHeight, 26, TextAnchor.MiddleCenter, true));
         }
 
         _personal = Text("SelectedPlayer", 48, 488, 1316, 36, 24, TextAnchor.MiddleLeft, true);
         // Metric rows all start at one y here; Bind places each one with DetailsLayout.MetricY.
-        for (var row = 0; row < 14; row++)
+        for (var row = 0; row < DetailsMetricSections.Capacity; row++)
         {
-            _metricBackgrounds.Add(Image("MetricBackground" + row, 48, 536, 1316, 32, Color.clear));
+            _metricBackgrounds.Add(Image("MetricBackground" + row, 48, DetailsLayout.ContentTop, 1316, 32, Color.clear));
             _metrics.Add(new[]
             {
-                Text("MetricLabel" + row, 56, 536, 1040, 32, 22),
-                Text("MetricValue" + row, 1112, 536, 252, 32, 24, TextAnchor.MiddleRight)
+                Text("MetricLabel" + row, 56, DetailsLayout.ContentTop, 1040, 32, 22),
+                Text("MetricValue" + row, 1112, DetailsLayout.ContentTop, 252, 32, 24, TextAnchor.MiddleRight)
             });
         }
         // Shares the metric area's top row; Bind shows it only on the enemies section.
         _enemyHeader = new[]
         {
-            Text("EnemyHeader", 56, 536, 960, 32, 22),
-            Text("KilledHeader", 1040, 536, 324, 32, 22, TextAnchor.MiddleRight)
+            Text("EnemyHeader", 56, DetailsLayout.ContentTop, 960, 32, 22),
+            Text("KilledHeader", 1040, DetailsLayout.ContentTop, 324, 32, 22, TextAnchor.MiddleRight)
         };
-        for (var row = 0; row < 11; row++)
+        for (var row = 0; row < DetailsLayout.EnemyRows; row++)
         {
-            _enemyBackgrounds.Add(Image("EnemyBackground" + row, 48, 576 + row * 34, 1316, 34, Color.clear));
+            _enemyBackgrounds.Add(Image("EnemyBackground" + row, 48, DetailsLayout.EnemyTop + row * DetailsLayout.EnemyRowHeight, 1316, DetailsLayout.EnemyRowHeight, Color.clear));
             _enemies.Add(new[]
             {
-                Text("Enemy" + row, 56, 576 + row * 34, 960, 34, 24),
-                Text("PersonalKills" + row, 1040, 576 + row * 34, 324, 34, 24, TextAnchor.MiddleRight)
+                Text("Enemy" + row, 56, DetailsLayout.EnemyTop + row * DetailsLayout.EnemyRowHeight, 960, DetailsLayout.EnemyRowHeight, 24),
+                Text("PersonalKills" + row, 1040, DetailsLayout.EnemyTop + row * DetailsLayout.EnemyRowHeight, 324, DetailsLayout.EnemyRowHeight, 24, TextAnchor.MiddleRight)
             });
         }
-        _enemyTrack = Image("EnemyScrollTrack", 1380, 576, 6, 374,
+        _enemyTrack = Image("EnemyScrollTrack", 1380, DetailsLayout.EnemyTop, 6, 374,
             new Color(1f, 1f, 1f, 0.09f));
-        _enemyThumb = Image("EnemyScrollThumb", 1380, 576, 6, 30,
+        _enemyThumb = Image("EnemyScrollThumb", 1380, DetailsLayout.EnemyTop, 6, 30,
             new Color(0.6f, 0.67f, 0.72f, 0.8f));
         _missing = Text("MissingEnemyMetadata", 48, 962, 1316, 24, 18);
         // Built hidden; SetVisible is the only thing that shows it, so ownership and visibility
@@ -455,7 +455,7 @@ internal sealed class CombatDetailsUiController
 
         var enemies = available && model.Section == DetailsSection.Enemies;
         foreach (var header in _enemyHeader) header.gameObject.SetActive(enemies);
-        UiRowStyle.Pair(_enemyHeader, 48, 536, 1316, 32);
+        UiRowStyle.Pair(_enemyHeader, 48, DetailsLayout.ContentTop, 1316, 32);
         _enemyHeader[0].text = T("enemy");
         _enemyHeader[1].text = T("personal_header");
         _missing.text = enemies && model.Encounter.MissingEnemyMetadata ? T("missing") : "";
@@ -492,7 +492,7 @@ internal sealed class CombatDetailsUiController
             if (!enabled) continue;
             var row = model.Enemies[index];
             // Index, not slot, picks the row style so stripes scroll with the content.
-            UiRowStyle.KeyValue(_enemies[slot], _enemyBackgrounds[slot], 48, 576 + slot * 34, 1316, 34, index,
+            UiRowStyle.KeyValue(_enemies[slot], _enemyBackgrounds[slot], 48, DetailsLayout.EnemyTop + slot * DetailsLayout.EnemyRowHeight, 1316, DetailsLayout.EnemyRowHeight, index,
                 row.Name, row.PersonalKills, false);
             // Rewrites the name through SetName so long names are ellipsised to the cell.
             SetName(_enemies[slot][0], row.Name);
@@ -501,10 +501,10 @@ internal sealed class CombatDetailsUiController
 
     private void BindIndicators(CombatDetailsViewModel model)
     {
-        Indicator(_playerTrack, _playerThumb, model.Encounter != null, 154, 216,
-            model.Players.Count, 6, _viewport.PlayerOffset);
+        Indicator(_playerTrack, _playerThumb, model.Encounter != null, DetailsLayout.ScoreTop, 216,
+            model.Players.Count, DetailsLayout.ScoreRows, _viewport.PlayerOffset);
         Indicator(_enemyTrack, _enemyThumb, model.Encounter != null && model.Section == DetailsSection.Enemies,
-            576, 374, model.Enemies.Count, 11, _viewport.EnemyOffset);
+            DetailsLayout.EnemyTop, 374, model.Enemies.Count, DetailsLayout.EnemyRows, _viewport.EnemyOffset);
     }
 
     private static void Indicator(Image track, Image thumb, bool enabled, float top, float height,

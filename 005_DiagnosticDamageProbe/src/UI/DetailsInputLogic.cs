@@ -78,7 +78,7 @@ namespace DiagnosticDamageProbe.UI
             // Pointer coordinates are in unscaled panel space. The 216-pixel band is six rows of
             // 36 pixels, giving slots 0 through 5. The caller adds PlayerOffset to get a player
             // index.
-            return x >= 40 && x < 1372 && y >= 154 && y < 370 ? (int)((y - 154) / 36) : -1;
+            return x >= 40 && x < 1372 && y >= DetailsLayout.ScoreTop && y < DetailsLayout.ScoreBottom ? (int)((y - DetailsLayout.ScoreTop) / DetailsLayout.ScoreRowHeight) : -1;
         }
         internal static int Section(float x, float y)
         {
