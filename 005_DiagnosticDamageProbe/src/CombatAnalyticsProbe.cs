@@ -176,11 +176,11 @@ namespace DiagnosticDamageProbe
             // Confirms a kill only on the owner. Health must be at or below zero, the tracked
             // evidence must have ended at 0 HP, and no newer hit may have replaced the tracked
             // one.
-            try { if (!CombatAnalyticsProbe.Owner(victim) || victim.GetHealth() > 0f || !_damage.TryGetValue(victim, out var l) || l.Evidence.HpAfter != 0 || CombatAnalyticsProbe.LastHit.GetValue(victim) != l.Hit)
+            try { if (!CombatAnalyticsProbe.Owner(victim) || victim.GetHealth() > 0f || !_damage.TryGetValue(victim, out var link) || link.Evidence.HpAfter != 0 || CombatAnalyticsProbe.LastHit.GetValue(victim) != link.Hit)
                 {
                     return;
                 }
-                l.Evidence.ConfirmDeath(); }
+                link.Evidence.ConfirmDeath(); }
             catch (Exception ex) { CombatAnalyticsProbe.Failed(ex); }
         }
         internal static AttackScope? BeginAttack(Attack attack)
@@ -218,19 +218,19 @@ namespace DiagnosticDamageProbe
                 {
                     return;
                 }
-                var actorValue = CaptureActor(sourceHit.GetAttacker(), victim);
-                if (actorValue == null || !actorValue.Eligible())
+                var actor = CaptureActor(sourceHit.GetAttacker(), victim);
+                if (actor == null || !actor.Eligible())
                 {
                     return;
                 }
-                var valueTarget = Id(victim);
-                if (!valueTarget.IsValid)
+                var hitTarget = Id(victim);
+                if (!hitTarget.IsValid)
                 {
                     return;
                 }
                 // GetOrCreateValue returns the same token for the same HitData instance. Repeated
                 // rejections of one hit therefore share one source id.
-                Plugin.PublishDefense(player.GetPlayerID(), new Analytics.DefenseObservation(Guid.NewGuid(), Analytics.DefenseKind.Dodge, _rejectedHits.GetOrCreateValue(sourceHit).Token, actorValue.Id, valueTarget, false, false, true, 0, 0, 0, 0, 0, actorValue, ActivityTime()));
+                Plugin.PublishDefense(player.GetPlayerID(), new Analytics.DefenseObservation(Guid.NewGuid(), Analytics.DefenseKind.Dodge, _rejectedHits.GetOrCreateValue(sourceHit).Token, actor.Id, hitTarget, false, false, true, 0, 0, 0, 0, 0, actor, ActivityTime()));
                 return;
             }
             var scope = Current;

@@ -121,7 +121,7 @@ internal sealed class CombatStatisticsUiController {
                         (int)ZCursor.LockState, ZCursor.IsRequested,
                         Cursor.visible),
                         Plugin.EnableDetailsCursor,
-                        i => Plugin.RestoreDetailsCursor(i, _camera));
+                        s => Plugin.RestoreDetailsCursor(s, _camera));
                 }
             }
             if (!Visible) {
