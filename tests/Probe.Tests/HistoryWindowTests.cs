@@ -147,7 +147,7 @@ public sealed class HistoryWindowTests : IDisposable
     {
         Start(earlier: 4);
         var client = new ZRpc(); var local = new ZRpc(); ZRpc.Connect(local, client);
-        var handshake = new DiagnosticDamageProbe.Transport.CompatibilityHandshake(BuildInfo.Version, 2);
+        var handshake = new DiagnosticDamageProbe.Transport.CompatibilityHandshake(BuildInfo.Version, DiagnosticDamageProbe.Transport.CompatibilityPolicy.NetworkCompatibilityVersion);
         var replies = new List<byte[]>(); var notices = new List<byte[]>();
         client.Register<ZPackage>(CompatibilityRuntime.Rpc, (rpc, package) => { byte[] reply = handshake.Receive(package.GetArray()); if (reply != null) rpc.Invoke(CompatibilityRuntime.Rpc, new ZPackage(reply)); });
         client.Register<ZPackage>(DamageCommitTransport.ResponseRpc, (_, package) => replies.Add(package.GetArray()));
@@ -229,7 +229,7 @@ public sealed class HistoryClientTests : IDisposable
         _store = new EncounterHistoryStore(_root, EncounterHistoryStore.WorldKey(5));
         _store.AddCompletedEncounter(HistoryData.Encounter(Guid.NewGuid(), 1, HistoryData.Day1));
         _service = new HistoryReadService(_store, Guid.NewGuid(), DateTimeOffset.UtcNow);
-        var handshake = new DiagnosticDamageProbe.Transport.CompatibilityHandshake(BuildInfo.Version, 2);
+        var handshake = new DiagnosticDamageProbe.Transport.CompatibilityHandshake(BuildInfo.Version, DiagnosticDamageProbe.Transport.CompatibilityPolicy.NetworkCompatibilityVersion);
         _remote.Register<ZPackage>(CompatibilityRuntime.Rpc, (rpc, package) =>
         {
             byte[] reply = handshake.Receive(package.GetArray());

@@ -98,7 +98,7 @@ public sealed class PluginStartTests
     public void NoReplyWithinTenSecondsTimesOut()
     {
         using var world = new ProbeWorld();
-        var (peer, _) = Connect(world, new Remote(BuildInfo.Version, 2, answer: false));
+        var (peer, _) = Connect(world, new Remote(BuildInfo.Version, DiagnosticDamageProbe.Transport.CompatibilityPolicy.NetworkCompatibilityVersion, answer: false));
         world.Frame(9.5f);
         Assert.Contains(peer, world.Net.GetPeers());
         world.Frame(1f);
